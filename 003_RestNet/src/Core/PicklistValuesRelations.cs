@@ -1,0 +1,9 @@
+namespace RestNet.Core;
+
+/// <summary>
+/// Linked record for a picklist value. Its only member, Picklist, has value 0.
+/// </summary>
+public enum PicklistValuesRelations
+{
+	Picklist,
+}

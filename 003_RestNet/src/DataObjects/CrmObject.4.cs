@@ -1,0 +1,5 @@
+namespace RestNet.DataObjects;
+
+public partial class CrmObject
+{
+}
