@@ -215,7 +215,7 @@ namespace CrmCsvImporterLibrary
 
             // This only logs cookie names, to check the session cookie is present before /pin is
             // posted.
-            foreach (var c in Helpers.CookieContainer.GetCookies(new Uri(Url)))
+            foreach (System.Net.Cookie c in Helpers.CookieContainer.GetCookies(new Uri(Url)))
             {
                 Serilog.Log.Information($"CookieJar before /pin: {c.Name}");
             }

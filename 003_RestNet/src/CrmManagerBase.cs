@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RestNet.Authenticators;
 using RestNet.DataObjects;
-using RestNet.Cache;
 using RestNet.Core;
 using RestNet.Helper;
 using RestNet.Managers;

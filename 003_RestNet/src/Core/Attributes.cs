@@ -42,3 +42,15 @@ public class CrmDateTimeConvertUTC : Attribute
     /// </summary>
     public CrmDateTimeConvertUTC(string timeZoneId = "FLE Standard Time") { TimeZoneId = timeZoneId; }
 }
+
+/// <summary>
+/// Marks a member that holds related records. Method, lower-cased, is the include path and the
+/// relationships key; it is given as text or as a member of one of the *Relations enums.
+/// </summary>
+[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field)]
+public class CrmRelation : Attribute
+{
+    public string Method;
+    public CrmRelation(string method) { Method = method; }
+    public CrmRelation(object relation) { Method = relation.ToString()!; }
+}

@@ -1,11 +1,10 @@
 using System.Reflection;
 using JsonApiSerializer;
-using JsonApiSerializer.JsonApi;
 using MongoDB.Bson.Serialization.Attributes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestNet.Core;
-using RestNet.Extensions;
+using Module = RestNet.Core.Module;
 
 namespace RestNet.DataObjects;
 

@@ -1,6 +1,5 @@
 using JsonApiSerializer;
 using Newtonsoft.Json;
-using RestNet.Authenticators;
 using RestNet.Core;
 using RestSharp;
 using System.Collections.Concurrent;

@@ -18,7 +18,7 @@ public static class UrlHelper
     /// Returns "module/id" or just "module"; only when info has relations does it add include and
     /// per-module fields parameters.
     /// </summary>
-    public static string CreateRequestUrl(string module, string id, CrmObjectInfo info)
+    public static string CreateRequestUrl(string module, string id, CrmObjectInfo? info = null)
     {
         var sb = new StringBuilder();
         sb.Append(string.IsNullOrEmpty(id) ? module ?? "" : module + "/" + id);

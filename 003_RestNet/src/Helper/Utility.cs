@@ -3,8 +3,9 @@ using System.Globalization;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using RestNet.Core;
+using Module = RestNet.Core.Module;
 using RestNet.DataObjects;
-using RestNet.DataObjects.Schema;
+using static RestNet.DataObjects.Schema;
 using RestNet.Managers;
 
 namespace RestNet.Helper
@@ -258,7 +259,7 @@ namespace RestNet.Helper
         /// <summary>
         /// Only "1" or case-insensitive "true" count as true; null and anything else give false.
         /// </summary>
-        public static bool StringToBool(string input)
+        public static bool StringToBool(this string input)
         {
             return input != null && (input == "1" || input.ToLower() == "true");
         }

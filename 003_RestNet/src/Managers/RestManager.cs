@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestNet.DataObjects;
-using RestNet.DataObjects.Schema;
+using static RestNet.DataObjects.Schema;
 using RestNet.Helper;
 using RestNet.Core;
 using RestSharp;

@@ -105,7 +105,7 @@ public class SaveManager
         
         // Each item is cast to CrmObject, so a list of any other type throws InvalidCastException
         // on the first element.
-        foreach (CrmObject entity in entitiesList)
+        foreach (CrmObject entity in entitiesList.Cast<CrmObject>())
         {
             string serialized;
             if (replaceNullStringsWithEmptyStrings)
