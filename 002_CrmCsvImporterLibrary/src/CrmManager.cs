@@ -772,9 +772,9 @@ namespace CrmCsvImporterLibrary
             // Add user's filter dictionary
             if (filterDictionary != null)
             {
-                // The filter is sent as a JSON string in the query without URL encoding, so values
-                // containing & or # would split the URL.
-                queryParams["filter"] = JsonSerializer.Serialize(filterDictionary);
+                // The filter is sent as a URL-encoded JSON string in the query, so values
+                // containing & or # stay inside it.
+                queryParams["filter"] = Uri.EscapeDataString(JsonSerializer.Serialize(filterDictionary));
             }
 
             // Add include statement

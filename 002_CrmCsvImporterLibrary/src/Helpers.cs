@@ -243,7 +243,7 @@ namespace CrmCsvImporterLibrary
         {
             foreach (var field in crmObject.Fields)
             {
-                string pattern = $@"\{{\{{{crmObject.ModuleLower}[.:-_;,]{field.Key.ToLower()}\}}\}}";
+                string pattern = $@"\{{\{{{crmObject.ModuleLower}[.:\-_;,]{field.Key.ToLower()}\}}\}}";
 
                 inputString = Regex.Replace(
                     inputString,
