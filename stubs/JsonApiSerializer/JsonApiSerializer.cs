@@ -190,7 +190,7 @@ namespace JsonApiSerializer.ContractResolvers
 
             writer.WriteStartObject();
             writer.WritePropertyName("type");
-            writer.WriteValue(type.ToString());
+            serializer.Serialize(writer, type.ToString());
             if (id != null)
             {
                 writer.WritePropertyName("id");
@@ -249,7 +249,7 @@ namespace JsonApiSerializer.ContractResolvers
 
             writer.WriteStartObject();
             writer.WritePropertyName("type");
-            writer.WriteValue((Member("type") ?? item.GetType().Name.ToLowerInvariant()).ToString());
+            serializer.Serialize(writer, (Member("type") ?? item.GetType().Name.ToLowerInvariant()).ToString());
             writer.WritePropertyName("id");
             writer.WriteValue(Member("id")?.ToString());
             writer.WriteEndObject();

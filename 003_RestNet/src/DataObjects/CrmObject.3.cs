@@ -37,12 +37,13 @@ public partial class CrmObject
           {
             dynamic f = t.First;
 
-            if (f != null && f.data != null)
+            // A document without included records has nothing to collect.
+            if (f != null && f.data != null && data.included != null)
             {
-              // A to-many relationship holds an array of references; anything else goes to the
-              // else branch as a single reference.
+              // A to-many relationship holds an array of references, empty or not; anything else
+              // goes to the else branch as a single reference.
               JArray ja = f.data is JArray array ? array : [];
-              if (ja.HasValues)
+              if (f.data is JArray)
               {
                 foreach (dynamic v in ja)
                 {

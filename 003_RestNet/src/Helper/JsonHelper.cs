@@ -43,6 +43,12 @@ public static class JsonHelper
 
         }
 
+        // The resource types are written as the CRM module names of the type and its relations.
+        if (module != null)
+        {
+            settings.Converters.Add(new TypeConverter(module.GetModuleNames()));
+        }
+
         return JsonConvert.SerializeObject(crmObject, settings);
     }
 }

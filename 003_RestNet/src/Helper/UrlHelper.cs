@@ -95,9 +95,15 @@ public static class UrlHelper
             }
         }
 
-        // Two or more plain pairs become one $and, e.g. {a:1, b:2} gives
+        // Two or more conditions become one $and, e.g. {a:1, b:2} gives
         // {$and:[{$eq:[a,1]},{$eq:[b,2]}]}; when any plain pair exists, the operators collected in
-        // newDoc are not returned.
+        // newDoc join it as conditions of their own.
+        if (conditions.Count > 0)
+        {
+            foreach (var element in newDoc.Elements)
+                conditions.Add(new BsonDocument(element.Name, element.Value));
+        }
+
         if (conditions.Count > 1)
         {
             return new BsonDocument("$and", conditions);
@@ -234,9 +240,8 @@ public static class UrlHelper
             {
                 if (nestedRelation.Relations.Count() != 0)
                 {
-                    searchUrl.Append($",{nestedRelation.RelationMethod.ToLower()}." +
-                                     string.Join(",",
-                                         nestedRelation.Relations.Select(item => item.RelationMethod.ToString().ToLower()).ToList()));
+                    searchUrl.Append("," + string.Join(",",
+                                         nestedRelation.Relations.Select(item => $"{nestedRelation.RelationMethod.ToLower()}." + item.RelationMethod.ToString().ToLower()).ToList()));
                 }
 
                 IncludeDeeperRelationModules(nestedRelation, searchUrl);
@@ -298,7 +303,7 @@ public static class UrlHelper
 
         // Keyset paging: only ids greater than LastId are requested, combined with any given
         // filter via And.
-        if (search.LastId > 1)
+        if (search.LastId > 0)
         {
             var lastIdFilter = definitionBuilder.Gt("id", search.LastId);
             filterCrmQuery = filterCrmQuery == null ? lastIdFilter : definitionBuilder.And(filterCrmQuery, lastIdFilter);
@@ -335,8 +340,8 @@ public static class UrlHelper
         var registry = BsonSerializer.SerializerRegistry;
         var serializer = registry.GetSerializer<T>();
 
-        // Regex.Unescape turns the JSON escape sequences of the rendered filter back into literal
-        // characters before they go into the address.
-        return System.Text.RegularExpressions.Regex.Unescape(filter.Render(serializer, registry).ToString());
+        // The rendered filter is URL-encoded, so its quotes and characters such as &, # or + reach
+        // the server as written.
+        return Uri.EscapeDataString(filter.Render(serializer, registry).ToString());
     }
 }

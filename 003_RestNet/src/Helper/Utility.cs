@@ -283,7 +283,7 @@ namespace RestNet.Helper
 
             foreach (var field in type.GetMembers(BindingFlags.Public | BindingFlags.Instance))
             {
-                if (_getValueByMemberType.ContainsKey(field.MemberType))
+                if (_getValueByMemberType.ContainsKey(field.MemberType) && !(field is PropertyInfo property && property.GetIndexParameters().Length > 0))
                 {
                     var value = _getValueByMemberType[field.MemberType](field, obj);
 
@@ -342,7 +342,7 @@ namespace RestNet.Helper
 
             foreach (var field in type.GetMembers(BindingFlags.Public | BindingFlags.Instance))
             {
-                if (_getValueByMemberType.ContainsKey(field.MemberType))
+                if (_getValueByMemberType.ContainsKey(field.MemberType) && !(field is PropertyInfo property && property.GetIndexParameters().Length > 0))
                 {
                     var value = _getValueByMemberType[field.MemberType](field, obj);
 

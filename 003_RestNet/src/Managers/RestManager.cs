@@ -1274,7 +1274,7 @@ namespace RestNet.Managers
                     try
                     {
                         // Save objects 
-                        var saveResult = SaveManager.SaveObject<CrmObject>(baseUrl, rowObj, langCode, replaceNullStringsWithEmptyStrings, truncateStringsThatAreTooLong);
+                        var saveResult = SaveManager.SaveCrmObject(baseUrl, new List<CrmObject> { rowObj }, langCode, replaceNullStringsWithEmptyStrings, truncateStringsThatAreTooLong).FirstOrDefault();
                         if (saveResult == null || saveResult.CrmId == null)
                             throw new Exception("Failed to save row for " + moduleAsLowerCase + " " + crmId);
                     }

@@ -148,21 +148,21 @@ public class SaveManager
                 }
             };
 
-            // The result is written back to runFormulaLanguage, so once one module clears it, it
-            // stays empty for every later item in the list.
-            runFormulaLanguage = SanitizeFormulaLanguage(entity.Module, runFormulaLanguage);
+            // Checked per item, so a module that takes no formulas does not clear them for later
+            // items in the list.
+            var formulaLanguage = SanitizeFormulaLanguage(entity.Module, runFormulaLanguage);
             serialized = JsonHelper.JsonApiSerialize(crmObjectJson);
             
             // This is how you will update à CrmObject - Checks if there is an CrmId, which you have to specify your self.
             if (entity.CrmId is not null && entity.CrmId.ToString() is not null && !string.IsNullOrEmpty(entity.CrmId.ToString()))
             {
-                var request = RestRequest(baseUrl, serialized, Method.Patch, entity.ModuleLower, runFormulaLanguage,
+                var request = RestRequest(baseUrl, serialized, Method.Patch, entity.ModuleLower, formulaLanguage,
                     entity.CrmId.ToString());
                 returnList.AddRange(CrmObject.CreateDynamicData<T>(entity.CrmId, entity.Module, request));
             }
             else
             {
-                var request = RestRequest(baseUrl, serialized, Method.Post, entity.ModuleLower.ToLower(), runFormulaLanguage);
+                var request = RestRequest(baseUrl, serialized, Method.Post, entity.ModuleLower.ToLower(), formulaLanguage);
                 // A new record has no id yet, so 0 is passed in its place.
                 returnList.AddRange(CrmObject.CreateDynamicData<T>(0, entity.Module, request));
             }

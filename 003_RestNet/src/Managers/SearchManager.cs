@@ -62,6 +62,8 @@ public class SearchManager
             {
                 StringBuilder request = UrlHelper.CreateSearchUrl(search, itemInfo, filter);
                 string result = RestManager.GetRequest(baseUrl, request.ToString());
+                if (result == ((int)System.Net.HttpStatusCode.NotFound).ToString())
+                    yield break;
                 data = typeof(T) == typeof(CrmObject) ? 
                     CrmObject.CreateDynamicData<T>(search.Id, search.Module, result, search.RootModule) : 
                     JsonHelper.JsonApiDeserialize<List<T>>(result);
@@ -164,7 +166,7 @@ public class SearchManager
                     hasData = true;
                     var json = JObject.Parse(result);
                     var jsonData = json["data"];
-                    if (jsonData is JArray)
+                    if (jsonData is JArray && search.SortOrder == null)
                     {
                         lastId = jsonData.OrderByDescending(c => (int)c["id"]).Select(c => (int)c["id"]).First();
                         
