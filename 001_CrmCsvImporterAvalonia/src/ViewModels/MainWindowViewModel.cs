@@ -4,11 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Config;
-using CrmCsvImporterAvalonia.Services;
-using CrmCsvImporterAvalonia.Utilities;
 using CrmCsvImporterAvalonia.Views;
-using CrmCsvImporterLibrary.Utilities;
 using Serilog;
 using System;
 using System.Collections.Concurrent;
@@ -171,6 +167,25 @@ public partial class MainWindowViewModel : ViewModelBase {
 	public bool UpdateEnabled {
 		get { return !CreateOnly && (UpdateOnly || UpdateAndCreate); }
 	}
+
+	/// <summary>
+	/// The error text of a failed import run.
+	/// </summary>
+	public string ResultForSourceURL { get; set; } = "";
+	public DateTime ImportStartTime { get; set; }
+	/// <summary>
+	/// Rows the import has handled.
+	/// </summary>
+	[ObservableProperty]
+	private int progressValue = 0;
+	public Task ProgressValueAddOne() {
+		ProgressValue++;
+		return Task.CompletedTask;
+	}
+	/// <summary>
+	/// Where a finished import's settings are saved, beside ErrorRows.csv.
+	/// </summary>
+	public string ErrorRowsExportFilePath => Program.GetExecutableFilePath("ErrorRowsImportSettings.json");
 
 	public MainWindowViewModel() {
 	}

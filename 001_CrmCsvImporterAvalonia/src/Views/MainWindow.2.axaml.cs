@@ -235,7 +235,7 @@ public partial class MainWindow : Window
   /// <summary>
   /// First() throws if ReadCsv yields no rows.
   /// </summary>
-  private async Task<int> GetCsvRowCount(bool includeHeader) => (await ReadCsv(giveEmptyRows: false, giveRowNumbers: true, includeHeader ? 1 : 0).ToListAsync()).First().RowNumber;
+  private async Task<int> GetCsvRowCount(bool includeHeader) => (await ReadCsv(false, true, includeHeader ? 1 : 0).ToListAsync()).First().RowNumber;
 
   public static string GetLogFolderPath()
   {

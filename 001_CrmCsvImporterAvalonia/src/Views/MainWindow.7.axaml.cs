@@ -4,7 +4,6 @@ using Serilog;
 using Serilog.Events;
 using CrmCsvImporterLibrary;
 using RestNet;
-using CrmCsvImporter.Models;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System.Collections.Concurrent;
@@ -12,9 +11,7 @@ using CsvHelper;
 using CsvHelper.Configuration;
 using System.Text.Json;
 using System.Reflection;
-using CrmCsvImporterAvalonia.Helpers;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CrmCsvImporterAvalonia.ModelsUser;
 using Velopack;
 using Avalonia.Media;
 using CrmCsvImporterAvalonia.Views;
@@ -63,14 +60,14 @@ public partial class MainWindow : Window
 		}
 	}
 
-	public async IAsyncEnumerable<CsvRowData> EnumerateCsvAsync(bool getOnlyHeader, bool getOnlyTotalCount, int skip, int limit)
+	public async IAsyncEnumerable<CsvRowData> ReadCsv(bool getOnlyHeader = false, bool getOnlyTotalCount = false, int skip = 0, int limit = 0)
 	{
 		// To get access to the headers across all platforms securely, need to do this.
 		string? path = null;
 		CsvConfiguration? config = null;
 		await Dispatcher.UIThread.InvokeAsync(async () =>
 		{
-			path = _viewModel.PathToCsv;
+			path = _viewModel.CsvFileFullPath;
 			config = GetCsvConfiguration();
 		}); 
 

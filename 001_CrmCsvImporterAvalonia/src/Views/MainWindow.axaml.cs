@@ -36,6 +36,11 @@ public partial class MainWindow : Window
     private Dictionary<string, ModuleSchema>? _savedSchema;
     private bool _updateChecking;
 
+    // import counters: rows received, rows that failed, and whether a test import failed
+    private int _testCasesRecieved;
+    private int _testEffectedModules;
+    private bool _importFirstOnlyFailed;
+
     // log timer
     private DispatcherTimer? _logUiTimer;
 
@@ -52,7 +57,8 @@ public partial class MainWindow : Window
     {
         get 
         { 
-            var temp = DataContext as MainWindowViewModel;
+            // DataContext can only be read on the UI thread; the import asks for it from the pool.
+            var temp = Dispatcher.UIThread.CheckAccess() ? DataContext as MainWindowViewModel : Dispatcher.UIThread.Invoke(() => DataContext as MainWindowViewModel);
             if (temp is null)
             {
                 throw new Exception("viewmodel was not as expected");
@@ -243,6 +249,7 @@ public partial class MainWindow : Window
     private async Task ImportCsv(int limit)
     {
         _viewModel.Importing = true;
+        _viewModel.ImportStartTime = DateTime.Now;
 
         // The previous run is cancelled and awaited before a new token source replaces _cts.
         await TryCancelCurrentTask();
@@ -257,7 +264,7 @@ public partial class MainWindow : Window
                 _testEffectedModules = 0;
                 _importFirstOnlyFailed = false;
 
-                foreach (var column in _viewModel.GridColumns)
+                foreach (var column in _viewModel.PreviewGridColumns)
                 {
                     var test = column.SelectedFieldNameDataContainer?.DatabaseName;
                     if (column.IsRelationChecked && IsValidColumnName(test))
@@ -329,10 +336,10 @@ public partial class MainWindow : Window
                 }
 
                 var module = "";
-                var columns = _viewModel.GridColumns.ToList();
+                var columns = _viewModel.PreviewGridColumns.ToList();
                 Dictionary<string, AttributeDefinition>? moduleAttributes = null;
                 var manyToManyRelationIncidentIds = new Dictionary<string, List<string>>();
-                var batch = new List<(int rowNumber, string id)>();
+                var batch = new List<(int rowNumber, Dictionary<string, JsonElement> values)>();
                 // Without a header row the start offset is reduced by one. Start 5 is passed as 5
                 // with a header and as 4 without.
                 await foreach (var item in ReadCsv(false, false, _viewModel.RangeStartInt - (_viewModel.FirstRowIsHeader ? 0 : 1), limitToUse))
@@ -340,24 +347,25 @@ public partial class MainWindow : Window
                     try
                     {
                         ct.ThrowIfCancellationRequested(); // cancel / interrupt
+                        await WaitIfPausedAsync(ct);
                         _testCasesRecieved++; // testing only
 
                         // module starts empty, so the first row always loads the schema. When the
                         // selected module changes, the pending batch is sent under the old module
                         // first, and the collected many-to-many ids are reset.
-                        if (_viewModel.SelectedModule != null && module != _viewModel.SelectedModule)
+                        if (_viewModel.SelectedCrmModule != null && module != _viewModel.SelectedCrmModule)
                         {
                             if (batch.Count > 0)
                             {
                                 var crmManager = (await GetCrmManager()).Item1;
-                                await DeleteBatch(ct, batch, writer, module, manyToManyRelationIncidentIds, crmManager);
+                                await ImportBatch(ct, batch, writer, module, manyToManyRelationIncidentIds, crmManager);
                                 batch.Clear();
                             }
 
                             var schema = await GetSchema();
                             foreach (var pair in schema)
                             {
-                                if (pair.Key != _viewModel.SelectedModule)
+                                if (pair.Key != _viewModel.SelectedCrmModule)
                                 {
                                     continue;
                                 }
@@ -413,19 +421,19 @@ public partial class MainWindow : Window
                                 writer.WriteLine("-;-;-;" + row.Replace(Environment.NewLine, "") + ";Row " + item.RowNumber + ": At least one field has too long string for fields with defined max limit");
                             }
 
+                            _testEffectedModules++;
                             continue;
                         }
 
-                        if (_viewModel.SelectedModule is null)
+                        if (_viewModel.SelectedCrmModule is null)
                         {
-                            _viewModel.ResultForSourceURL = "CRM module has not been selected. Please make sure the selection display does not say \"" + CsvRelatedHelpers.CannotGetFields + "\"";
+                            _viewModel.ResultForSourceURL = "CRM module has not been selected. Please make sure the selection display does not say \"" + CannotGetFields + "\"";
                             ImportCancel(null, null);
                             return;
                         }
 
-                        // The batch keeps the row number and the first CSV column as the record
-                        // id.
-                        batch.Add((item.RowNumber, item.RowValues[0]));
+                        // The batch keeps the row number and the values computed for the row.
+                        batch.Add((item.RowNumber, valueDictionary));
 
                         if (!_viewModel.Importing)
                         {
@@ -435,9 +443,13 @@ public partial class MainWindow : Window
                         if (batch.Count >= batchSize)
                         {
                             var crmManager = (await GetCrmManager()).Item1;
-                            await DeleteBatch(ct, batch, writer, module, manyToManyRelationIncidentIds, crmManager);
+                            await ImportBatch(ct, batch, writer, module, manyToManyRelationIncidentIds, crmManager);
                             batch.Clear();
                         }
+                    }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                    {
+                        throw;
                     }
                     catch (Exception ex)
                     {
@@ -452,6 +464,12 @@ public partial class MainWindow : Window
                             break;
                         }
 
+                        _testEffectedModules++;
+                        if (_viewModel.PauseOnException)
+                        {
+                            await PauseImportAsync();
+                        }
+
                         await _viewModel.ProgressValueAddOne();
                     }
                 }
@@ -460,7 +478,7 @@ public partial class MainWindow : Window
                 if (batch.Count > 0)
                 {
                             var crmManager = (await GetCrmManager()).Item1;
-                            await DeleteBatch(ct, batch, writer, module, manyToManyRelationIncidentIds, crmManager);
+                            await ImportBatch(ct, batch, writer, module, manyToManyRelationIncidentIds, crmManager);
                             batch.Clear();
                 }
 
@@ -477,8 +495,8 @@ public partial class MainWindow : Window
                         // Elapsed time is cut to whole seconds before splitting it into days,
                         // hours, minutes and seconds.
                         var passedTime = TimeSpan.FromSeconds((int)((DateTime.Now - _viewModel.ImportStartTime).TotalSeconds));
-                        // Deleted rows are the received rows minus the failed-row counter.
-                        await LogCustom(LogEventLevel.Warning, $"Import process finished. Operation took {passedTime.Days} days, {passedTime.Hours} hours, {passedTime.Minutes} minutes, {passedTime.Seconds} seconds\nDeleted rows: {_testCasesRecieved - _testEffectedModules}, Failed to Delete rows: {_testEffectedModules}");
+                        // Imported rows are the received rows minus the failed-row counter.
+                        await LogCustom(LogEventLevel.Warning, $"Import process finished. Operation took {passedTime.Days} days, {passedTime.Hours} hours, {passedTime.Minutes} minutes, {passedTime.Seconds} seconds\nImported rows: {_testCasesRecieved - _testEffectedModules}, Failed rows: {_testEffectedModules}");
 
                         await SaveCurrentSettings(_viewModel.ErrorRowsExportFilePath);
                     }
@@ -514,6 +532,78 @@ public partial class MainWindow : Window
                 _viewModel.Importing = false;
             }
         });
+    }
+
+    /// <summary>
+    /// Saves each row of the batch in the module. CreateOnly creates it; UpdateOnly and
+    /// UpdateAndCreate update the records that the update-match columns find (exactly one, all or
+    /// the first, as chosen), and where none fits the rule UpdateAndCreate creates the record and
+    /// UpdateOnly fails the row. Each saved record is related to the gathered many-to-many ids. A
+    /// failed row goes to the error file with its reason and is counted.
+    /// </summary>
+    private async Task ImportBatch(CancellationToken ct, List<(int rowNumber, Dictionary<string, JsonElement> values)> batch, StreamWriter writer, string module, Dictionary<string, List<string>> manyToManyRelationIncidentIds, CrmManager crmManager)
+    {
+        var viewModel = _viewModel;
+        var columns = viewModel.PreviewGridColumns.ToList();
+        foreach (var (rowNumber, values) in batch)
+        {
+            ct.ThrowIfCancellationRequested();
+            await WaitIfPausedAsync(ct);
+            try
+            {
+                var saved = new List<CrmObjectV2>();
+                if (viewModel.CreateOnly)
+                {
+                    saved.Add(await crmManager.CreateEntity(module, values, ct, viewModel.RunFieldFormulas));
+                }
+                else
+                {
+                    var matches = await crmManager.QueryAsyncYield(module, ct, GetFilterFromPreviewColumns(columns, values)!).ToListAsync(ct);
+                    var toUpdate = viewModel.UpdateAllMatching ? matches : viewModel.UpdateFirstMatching || matches.Count == 1 ? matches.Take(1).ToList() : [];
+                    foreach (var match in toUpdate)
+                    {
+                        saved.Add(await crmManager.UpdateEntity(module, match.CrmId, values, ct, viewModel.RunFieldFormulas));
+                    }
+
+                    if (toUpdate.Count == 0 && viewModel.UpdateAndCreate)
+                    {
+                        saved.Add(await crmManager.CreateEntity(module, values, ct, viewModel.RunFieldFormulas));
+                    }
+                    else if (toUpdate.Count == 0)
+                    {
+                        throw new Exception($"{matches.Count} records matched the update-match columns, so none was updated");
+                    }
+                }
+
+                foreach (var record in saved)
+                {
+                    foreach (var (relatedModule, ids) in manyToManyRelationIncidentIds)
+                    {
+                        foreach (var id in ids)
+                        {
+                            await crmManager.CreateManyToManyRelation(module, relatedModule, record.CrmId, id);
+                        }
+                    }
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                _testEffectedModules++;
+                viewModel.ResultForSourceURL = ex.ToString();
+                writer.WriteLine("-;-;-;" + string.Join(";", values.Values.Select(x => x.GetStringHelper())).Replace(Environment.NewLine, "") + ";Row " + rowNumber + ": " + ex.Message);
+                await LogCustom(LogEventLevel.Error, "Row Number " + rowNumber + ": " + ex, true);
+                if (viewModel.PauseOnException)
+                {
+                    await PauseImportAsync();
+                }
+            }
+
+            await viewModel.ProgressValueAddOne();
+        }
     }
 
     /// <summary>
@@ -699,6 +789,16 @@ public partial class MainWindow : Window
     {
         try
         {
+            await PauseImportAsync();
+        }
+        catch (Exception ex)
+        {
+            await LogCustom(LogEventLevel.Error, ex.ToString());
+        }
+    }
+
+    private async Task PauseImportAsync()
+    {
             var beingPaused = await Dispatcher.UIThread.InvokeAsync(() => _viewModel.Paused);
             if (beingPaused)
             {
@@ -706,14 +806,9 @@ public partial class MainWindow : Window
             }
 
             await Dispatcher.UIThread.InvokeAsync(() => _viewModel.Paused = true);
-            await LogCustom(LogEventLevel.Information, "CSV import paused");
+            await LogCustom(LogEventLevel.Information, "CSV import paused", true);
 
             await _pauseSemaphore.WaitAsync();
-        }
-        catch (Exception ex)
-        {
-            await LogCustom(LogEventLevel.Error, ex.ToString());
-        }
     }
 
     private async void ImportContinue(object? sender, RoutedEventArgs args)

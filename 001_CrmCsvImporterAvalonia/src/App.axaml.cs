@@ -1,0 +1,22 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using CrmCsvImporterAvalonia.ViewModels;
+using CrmCsvImporterAvalonia.Views;
+
+namespace CrmCsvImporterAvalonia;
+
+public partial class App : Application
+{
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            desktop.MainWindow = new MainWindow { DataContext = new MainWindowViewModel() };
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+}
