@@ -26,11 +26,7 @@ public static class Program
         // Velopack handles its install, update and uninstall hooks first, and may exit here.
         VelopackApp.Build().Run();
 
-        Log.Logger = new LoggerConfiguration()
-            .MinimumLevel.Debug()
-            .WriteTo.File(Path.Combine(MainWindow.GetLogFolderPath(), "log-.txt"), rollingInterval: RollingInterval.Day)
-            .WriteTo.Sink(new UiLogSink())
-            .CreateLogger();
+        SetUpLogging();
 
         try
         {
@@ -40,6 +36,19 @@ public static class Program
         {
             Log.CloseAndFlush();
         }
+    }
+
+    /// <summary>
+    /// Every event goes to a daily file in the log folder; events marked ShowInUi also go to the
+    /// window's log box.
+    /// </summary>
+    public static void SetUpLogging()
+    {
+        Log.Logger = new LoggerConfiguration()
+            .MinimumLevel.Debug()
+            .WriteTo.File(Path.Combine(MainWindow.GetLogFolderPath(), "log-.txt"), rollingInterval: RollingInterval.Day)
+            .WriteTo.Sink(new UiLogSink())
+            .CreateLogger();
     }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();

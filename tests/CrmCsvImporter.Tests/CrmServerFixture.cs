@@ -13,7 +13,11 @@ public sealed class CrmServerFixture : IAsyncLifetime
 
     private readonly List<WebApplication> _apps = [];
 
-    public string Url { get; private set; } = "";
+    public string Url { get; }
+
+    // Started here rather than in InitializeAsync, which the window tests' runner does not call
+    // for collection fixtures.
+    public CrmServerFixture() => Url = StartAsync().GetAwaiter().GetResult();
 
     public async Task<string> StartAsync(params string[] args)
     {
@@ -23,7 +27,7 @@ public sealed class CrmServerFixture : IAsyncLifetime
         return app.Urls.First();
     }
 
-    public async Task InitializeAsync() => Url = await StartAsync();
+    public Task InitializeAsync() => Task.CompletedTask;
 
     public async Task DisposeAsync()
     {

@@ -40,7 +40,7 @@ public partial class ColumnNameSelectable : ViewModelBase
     [ObservableProperty] private bool isRelationAllChecked;
     [ObservableProperty] private bool isRelationNoneChecked;
 
-    [ObservableProperty] private bool isEmptyToEmptyChecked = true;
+    [ObservableProperty] private bool isEmptyToEmptyChecked;
     [ObservableProperty] private bool isEmptyToNullChecked;
     [ObservableProperty] private bool isEmptyToCustomStringChecked;
     [ObservableProperty] private bool isEmptyToZeroChecked;

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             LoadSavedGlobalSettings(true);
             await LoadSavedSettings(GetCurrentSettingsFilePath());
             _viewModel.CurrentVersion = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "currentVersion.txt"));
-            await LogCustom(LogEventLevel.Information, "CRM CSV Importer program opened successfully.");
+            await LogCustom(LogEventLevel.Information, "CRM CSV Importer program opened successfully.", true);
 
             if (_logUiTimer != null)
             {

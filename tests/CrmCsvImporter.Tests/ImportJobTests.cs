@@ -1,0 +1,134 @@
+using System.Text.Json;
+using Avalonia.Headless.XUnit;
+using CrmCsvImporterAvalonia.Views;
+using CrmCsvImporterLibrary;
+using static CrmCsvImporter.Tests.WindowHarness;
+
+namespace CrmCsvImporter.Tests;
+
+/// <summary>
+/// The import job: START IMPORT and START TEST IMPORT through the real window, against the
+/// stand-in CRM server, under each create/update choice, with pause, continue and cancel.
+/// </summary>
+[Collection(nameof(WindowCollection))]
+public class ImportJobTests
+{
+    private readonly CrmServerFixture _server;
+    private readonly CrmManager _crm;
+
+    public ImportJobTests(CrmServerFixture server)
+    {
+        _server = server;
+        _crm = new CrmManager(server.Url, CrmServerFixture.Username, CrmServerFixture.Password, false, false, false);
+    }
+
+    private async Task<List<CrmObjectV2>> Contacts(string lastName)
+    {
+        await _crm.AuthenticateCrmManager();
+        return await _crm.QueryAsyncYield("contacts", CancellationToken.None, SqlFilter.Eq("last_name", lastName)).ToListAsync();
+    }
+
+    private async Task Create(string lastName, string email)
+    {
+        await _crm.AuthenticateCrmManager();
+        await _crm.CreateEntity("contacts", new() { ["last_name"] = lastName.ToJsonHelper(), ["email"] = email.ToJsonHelper() }, CancellationToken.None, false);
+    }
+
+    private static async Task Import(MainWindow window, string button = "START IMPORT")
+    {
+        Click(window, button);
+        await Until(() => !Vm(window).Importing);
+    }
+
+    [AvaloniaFact]
+    public async Task CreateOnlyImportsEveryRowOfTheRangeWithFormulas()
+    {
+        var window = Open(_server.Url);
+        await LoadHeader(window, WriteCsv("first_name,last_name,company\nAda,Created,x\nGrace,Created,y\nAlan,Created,z\nEdsger,Created,w\n"), "contacts");
+        MapTo(window, "company", MainWindow.IgnoreColumn);
+        Vm(window).RunFieldFormulas = true;
+        Vm(window).RangeEndInt = 3;
+        Vm(window).PrintFullLogsToUi = true;
+
+        await Import(window);
+
+        Assert.Equal(["Ada Created", "Alan Created", "Grace Created"], (await Contacts("Created")).Select(x => x.Fields["full_name"].GetString()).Order());
+        await Until(() => Vm(window).LogsText.Contains("Imported rows: 3, Failed rows: 0"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateChoicesFollowTheMatchRule()
+    {
+        foreach (var email in new[] { "one@upd.example", "dup@upd.example", "dup@upd.example" })
+            await Create("Updated", email);
+        var window = Open(_server.Url);
+        await LoadHeader(window, WriteCsv("email,first_name,last_name\none@upd.example,Uno,Updated\ndup@upd.example,Dos,Updated\nnew@upd.example,Tres,Updated\n"), "contacts");
+        Column(window, "email").IsUpdateMatchColumn = true;
+        var vm = Vm(window);
+        vm.CreateOnly = false;
+
+        vm.UpdateOnly = true;
+        await Import(window);
+        var afterExactlyOne = (await Contacts("Updated")).Select(x => x.Fields.TryGetValue("first_name", out var name) ? name.GetString() : null).ToList();
+        var errorRows = File.ReadAllText(AppFile("ErrorRows.csv"));
+
+        (vm.UpdateOnly, vm.UpdateAndCreate, vm.UpdateIfExactlyOneMatching, vm.UpdateAllMatching) = (false, true, false, true);
+        await Import(window);
+        var afterAll = (await Contacts("Updated")).Select(x => x.Fields["first_name"].GetString()).ToList();
+
+        Assert.Equal(["Uno", null, null], afterExactlyOne);
+        Assert.Contains("Row 2: 2 records matched", errorRows);
+        Assert.Contains("Row 3: 0 records matched", errorRows);
+        Assert.Equal(["Uno", "Dos", "Dos", "Tres"], afterAll);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task TestImportSavesOnlyTheFirstRowAndShowsItsFailure()
+    {
+        var window = Open(_server.Url);
+        await LoadHeader(window, WriteCsv("first_name,last_name\nAda,Tested\nGrace,Tested\n"), "contacts");
+
+        await Import(window, "START TEST IMPORT");
+        Assert.Equal(["Ada"], (await Contacts("Tested")).Select(x => x.Fields["first_name"].GetString()));
+
+        await LoadHeader(window, WriteCsv("first_name,last_name\nNoLastName,\nGrace,Refused\n"), "contacts");
+        Column(window, "last_name").IsEmptyToNullChecked = true;
+        await Import(window, "START TEST IMPORT");
+        await Until(() => Vm(window).LogsText.Contains("Row Number 1: "));
+        Assert.Empty(await Contacts("Refused"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PauseContinueAndCancelControlTheRun()
+    {
+        var window = Open(_server.Url);
+        var rows = string.Concat(Enumerable.Range(1, 300).Select(i => $"P{i},Paused\n"));
+        await LoadHeader(window, WriteCsv("first_name,last_name\n" + rows), "contacts");
+        var vm = Vm(window);
+        vm.RangeEndInt = 300;
+
+        Click(window, "START IMPORT");
+        Click(window, "PAUSE IMPORT");
+        await Until(() => vm.Paused);
+        Assert.True(vm.ImportCanContinue && vm.ImportCanCancel && !vm.ImportCanPause && !vm.ImportCanStart);
+        var whilePaused = (await Contacts("Paused")).Count;
+        await Task.Delay(300);
+        Assert.Equal(whilePaused, (await Contacts("Paused")).Count);
+        Click(window, "CONTINUE IMPORT");
+        await Until(() => !vm.Importing);
+        Assert.Equal(300, (await Contacts("Paused")).Count);
+
+        Click(window, "START IMPORT");
+        Click(window, "PAUSE IMPORT");
+        await Until(() => vm.Paused);
+        Click(window, "CANCEL IMPORT");
+        await Until(() => !vm.Importing && !vm.Paused);
+        await Task.Delay(300);
+        Assert.InRange((await Contacts("Paused")).Count, 300, 599);
+        Assert.True(vm.ImportCanStart);
+        window.Close();
+    }
+}
