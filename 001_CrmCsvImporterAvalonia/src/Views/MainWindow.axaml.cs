@@ -150,7 +150,9 @@ public partial class MainWindow : Window
         try
         {
             _updateChecking = true;
-            UpdateManager updateManager = new UpdateManager("https://autoupdates.example/CrmCsvImporter");
+            // The release source (an address or a local folder of releases) can be set with
+            // CRM_CSV_IMPORTER_UPDATE_URL.
+            UpdateManager updateManager = new UpdateManager(Environment.GetEnvironmentVariable("CRM_CSV_IMPORTER_UPDATE_URL") ?? "https://autoupdates.example/CrmCsvImporter");
             await LogCustom(LogEventLevel.Information, "Checking for available updates...");
 
             // check for new version
