@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CrmCsvImporterAvalonia.Views;
 using CrmCsvImporterLibrary;
@@ -98,6 +99,25 @@ public class ImportJobTests
         await Import(window, "START TEST IMPORT");
         await Until(() => Vm(window).LogsText.Contains("Row Number 1: "));
         Assert.Empty(await Contacts("Refused"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ImportStartedFromSavedSettingsLogsInWithThePin()
+    {
+        var window = Open(await _server.StartAsync("--pin", "4321"));
+        var vm = Vm(window);
+        (vm.CsvFileFullPath, vm.FirstRowIsHeader, vm.SelectedCrmModule) = (WriteCsv("last_name\nPinned\n"), true, "contacts");
+        vm.PreviewGridColumns = [new() { OriginalNameInCsvFile = "last_name", SelectedFieldNameDataContainer = new() { DatabaseName = "last_name" } }];
+
+        Click(window, "START TEST IMPORT");
+        await Until(() => window.OwnedWindows.Any());
+        var dialog = (TwoFactorAuthenticationWindow)window.OwnedWindows.Single();
+        dialog.FindControl<TextBox>("PinBox")!.Text = "4321";
+        Click(dialog, "OK");
+        await Until(() => !vm.Importing);
+
+        Assert.StartsWith("✅", vm.LoginStatus);
         window.Close();
     }
 

@@ -902,7 +902,8 @@ public partial class MainWindow : Window
 
     public async Task<string?> PromptForTwoFactorAsync(Window owner)
     {
-        return await new TwoFactorAuthenticationWindow().ShowDialog<string?>(owner);
+        // The dialog is a window, so it is made on the UI thread even when the import logs in.
+        return await Dispatcher.UIThread.InvokeAsync(() => new TwoFactorAuthenticationWindow().ShowDialog<string?>(owner));
     }
 
     /// <summary>
