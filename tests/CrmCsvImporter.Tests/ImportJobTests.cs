@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CrmCsvImporterAvalonia.Views;
 using CrmCsvImporterLibrary;
+using RestNet.Core;
 using static CrmCsvImporter.Tests.WindowHarness;
 
 namespace CrmCsvImporter.Tests;
@@ -23,10 +24,10 @@ public class ImportJobTests
         _crm = new CrmManager(server.Url, CrmServerFixture.Username, CrmServerFixture.Password, false, false, false);
     }
 
-    private async Task<List<CrmObjectV2>> Contacts(string lastName)
+    private async Task<List<CrmObjectV2>> Contacts(string lastName, List<CrmRelation>? include = null)
     {
         await _crm.AuthenticateCrmManager();
-        return await _crm.QueryAsyncYield("contacts", CancellationToken.None, SqlFilter.Eq("last_name", lastName)).ToListAsync();
+        return await _crm.QueryAsyncYield("contacts", CancellationToken.None, SqlFilter.Eq("last_name", lastName), include).ToListAsync();
     }
 
     private async Task Create(string lastName, string email)
@@ -42,18 +43,26 @@ public class ImportJobTests
     }
 
     [AvaloniaFact]
-    public async Task CreateOnlyImportsEveryRowOfTheRangeWithFormulas()
+    public async Task CreateOnlyImportsEveryRowOfTheRangeWithFormulasAndItsOwnRelations()
     {
+        await _crm.AuthenticateCrmManager();
+        var acme = (await _crm.CreateEntity("accounts", new() { ["name"] = "Own Acme".ToJsonHelper() }, CancellationToken.None, false)).CrmId;
+        var beta = (await _crm.CreateEntity("accounts", new() { ["name"] = "Own Beta".ToJsonHelper() }, CancellationToken.None, false)).CrmId;
         var window = Open(_server.Url);
-        await LoadHeader(window, WriteCsv("first_name,last_name,company\nAda,Created,x\nGrace,Created,y\nAlan,Created,z\nEdsger,Created,w\n"), "contacts");
-        MapTo(window, "company", MainWindow.IgnoreColumn);
+        await LoadHeader(window, WriteCsv("first_name,last_name,company\nAda,Created,Own Acme\nGrace,Created,Own Beta\nAlan,Created,Own Acme\nEdsger,Created,w\n"), "contacts");
+        MapTo(window, "company", MainWindow.ManyToManyColumn);
+        var company = Column(window, "company");
+        (company.IsRelationChecked, company.SelectedRelationModule, company.IsRelationAllChecked, company.IsRelationFirstChecked) = (true, "accounts", true, false);
+        company.SelectedFieldForModule = new() { DatabaseName = "name" };
         Vm(window).RunFieldFormulas = true;
         Vm(window).RangeEndInt = 3;
         Vm(window).PrintFullLogsToUi = true;
 
         await Import(window);
 
-        Assert.Equal(["Ada Created", "Alan Created", "Grace Created"], (await Contacts("Created")).Select(x => x.Fields["full_name"].GetString()).Order());
+        var created = (await Contacts("Created", [new CrmRelation("accounts")])).OrderBy(x => x.Fields["full_name"].GetString()).ToList();
+        Assert.Equal(["Ada Created", "Alan Created", "Grace Created"], created.Select(x => x.Fields["full_name"].GetString()));
+        Assert.Equal([acme, acme, beta], created.Select(x => string.Join(",", x.Included.Select(account => account.CrmId))));
         await Until(() => Vm(window).LogsText.Contains("Imported rows: 3, Failed rows: 0"));
         window.Close();
     }
@@ -64,7 +73,8 @@ public class ImportJobTests
         foreach (var email in new[] { "one@upd.example", "dup@upd.example", "dup@upd.example" })
             await Create("Updated", email);
         var window = Open(_server.Url);
-        await LoadHeader(window, WriteCsv("email,first_name,last_name\none@upd.example,Uno,Updated\ndup@upd.example,Dos,Updated\nnew@upd.example,Tres,Updated\n"), "contacts");
+        await LoadHeader(window, WriteCsv("email,first_name,last_name,note\none@upd.example,Uno,Updated,n1\ndup@upd.example,Dos,Updated,n2\nnew@upd.example,Tres,Updated,n3\n"), "contacts");
+        MapTo(window, "note", MainWindow.IgnoreColumn);
         Column(window, "email").IsUpdateMatchColumn = true;
         var vm = Vm(window);
         vm.CreateOnly = false;
@@ -74,13 +84,20 @@ public class ImportJobTests
         var afterExactlyOne = (await Contacts("Updated")).Select(x => x.Fields.TryGetValue("first_name", out var name) ? name.GetString() : null).ToList();
         var errorRows = File.ReadAllText(AppFile("ErrorRows.csv"));
 
-        (vm.UpdateOnly, vm.UpdateAndCreate, vm.UpdateIfExactlyOneMatching, vm.UpdateAllMatching) = (false, true, false, true);
+        (vm.UpdateOnly, vm.UpdateAndCreate) = (false, true);
+        await Import(window);
+        var afterCreateOrExactlyOne = (await Contacts("Updated")).Select(x => x.Fields.TryGetValue("first_name", out var name) ? name.GetString() : null).ToList();
+        var createErrorRows = File.ReadAllText(AppFile("ErrorRows.csv"));
+
+        (vm.UpdateIfExactlyOneMatching, vm.UpdateAllMatching) = (false, true);
         await Import(window);
         var afterAll = (await Contacts("Updated")).Select(x => x.Fields["first_name"].GetString()).ToList();
 
         Assert.Equal(["Uno", null, null], afterExactlyOne);
-        Assert.Contains("Row 2: 2 records matched", errorRows);
+        Assert.Contains("-;-;-;dup@upd.example;Dos;Updated;n2;Row 2: 2 records matched", errorRows);
         Assert.Contains("Row 3: 0 records matched", errorRows);
+        Assert.Equal(["Uno", null, null, "Tres"], afterCreateOrExactlyOne);
+        Assert.Contains("Row 2: 2 records matched", createErrorRows);
         Assert.Equal(["Uno", "Dos", "Dos", "Tres"], afterAll);
         window.Close();
     }

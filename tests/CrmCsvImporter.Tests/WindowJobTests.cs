@@ -30,17 +30,18 @@ public class WindowJobTests
         File.WriteAllText(AppFile("crmOptionsHistory.json"), "{\"CrmEnvironmentUrls\":[\"http://saved.example\"],\"UiScale\":1.5}");
         File.WriteAllText(AppFile("currentUiSettings.json"), "{\"CrmUrl\":\"http://saved.example\",\"RangeEndInt\":7}");
 
+        string Log() => Directory.Exists(MainWindow.GetLogFolderPath()) ? string.Concat(Directory.GetFiles(MainWindow.GetLogFolderPath()).Select(ReadShared)) : "";
+        var openedBefore = Log().Split("CRM CSV Importer program opened successfully.").Length;
+
         var window = new MainWindow { DataContext = new MainWindowViewModel() };
         window.Show();
         var vm = Vm(window);
-        await Until(() => vm.LogsText.Contains("CRM CSV Importer program opened successfully."));
+        await Until(() => Log().Split("CRM CSV Importer program opened successfully.").Length > openedBefore);
 
         Assert.Equal(["http://saved.example"], vm.CrmEnvironmentUrls);
         Assert.Equal(1.5, vm.UiScale);
         Assert.Equal(7, vm.RangeEndInt);
         Assert.Equal(File.ReadAllText(AppFile("currentVersion.txt")), vm.CurrentVersion);
-        var logFile = Directory.GetFiles(MainWindow.GetLogFolderPath()).Max()!;
-        Assert.Contains("program opened successfully", ReadShared(logFile));
         window.Close();
         Assert.False(File.Exists(AppFile("currentUiSettings.json")));
         File.Delete(AppFile("crmOptionsHistory.json"));

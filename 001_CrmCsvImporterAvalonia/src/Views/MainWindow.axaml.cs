@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             LoadSavedGlobalSettings(true);
             await LoadSavedSettings(GetCurrentSettingsFilePath());
             _viewModel.CurrentVersion = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "currentVersion.txt"));
-            await LogCustom(LogEventLevel.Information, "CRM CSV Importer program opened successfully.", true);
+            await LogCustom(LogEventLevel.Information, "CRM CSV Importer program opened successfully.");
 
             if (_logUiTimer != null)
             {
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
                 var columns = _viewModel.PreviewGridColumns.ToList();
                 Dictionary<string, AttributeDefinition>? moduleAttributes = null;
                 var manyToManyRelationIncidentIds = new Dictionary<string, List<string>>();
-                var batch = new List<(int rowNumber, Dictionary<string, JsonElement> values)>();
+                var batch = new List<(CsvRowData row, Dictionary<string, JsonElement> values, Dictionary<string, List<string>> manyToManyRelations)>();
                 // Without a header row the start offset is reduced by one. Start 5 is passed as 5
                 // with a header and as 4 without.
                 await foreach (var item in ReadCsv(false, false, _viewModel.RangeStartInt - (_viewModel.FirstRowIsHeader ? 0 : 1), limitToUse))
@@ -434,8 +434,9 @@ public partial class MainWindow : Window
                             return;
                         }
 
-                        // The batch keeps the row number and the values computed for the row.
-                        batch.Add((item.RowNumber, valueDictionary));
+                        // The batch keeps the CSV row, the values computed for it and a copy of its own
+                        // many-to-many ids (the lists above go on gathering the ids of later rows).
+                        batch.Add((item, valueDictionary, manyToManyRelations.ToDictionary(x => x.Key, x => x.Value.ToList())));
 
                         if (!_viewModel.Importing)
                         {
@@ -539,15 +540,16 @@ public partial class MainWindow : Window
     /// <summary>
     /// Saves each row of the batch in the module. CreateOnly creates it; UpdateOnly and
     /// UpdateAndCreate update the records that the update-match columns find (exactly one, all or
-    /// the first, as chosen), and where none fits the rule UpdateAndCreate creates the record and
-    /// UpdateOnly fails the row. Each saved record is related to the gathered many-to-many ids. A
-    /// failed row goes to the error file with its reason and is counted.
+    /// the first, as chosen). UpdateAndCreate creates the record when none matches; otherwise a row
+    /// that updates nothing fails. Each saved record is related to the many-to-many ids of its own
+    /// row, not to those the loop gathers in manyToManyRelationIncidentIds. A failed row goes to the
+    /// error file with its CSV values and reason, and is counted.
     /// </summary>
-    private async Task ImportBatch(CancellationToken ct, List<(int rowNumber, Dictionary<string, JsonElement> values)> batch, StreamWriter writer, string module, Dictionary<string, List<string>> manyToManyRelationIncidentIds, CrmManager crmManager)
+    private async Task ImportBatch(CancellationToken ct, List<(CsvRowData row, Dictionary<string, JsonElement> values, Dictionary<string, List<string>> manyToManyRelations)> batch, StreamWriter writer, string module, Dictionary<string, List<string>> manyToManyRelationIncidentIds, CrmManager crmManager)
     {
         var viewModel = _viewModel;
         var columns = viewModel.PreviewGridColumns.ToList();
-        foreach (var (rowNumber, values) in batch)
+        foreach (var (row, values, manyToManyRelations) in batch)
         {
             ct.ThrowIfCancellationRequested();
             await WaitIfPausedAsync(ct);
@@ -561,13 +563,22 @@ public partial class MainWindow : Window
                 else
                 {
                     var matches = await crmManager.QueryAsyncYield(module, ct, GetFilterFromPreviewColumns(columns, values)!).ToListAsync(ct);
-                    var toUpdate = viewModel.UpdateAllMatching ? matches : viewModel.UpdateFirstMatching || matches.Count == 1 ? matches.Take(1).ToList() : [];
+                    var toUpdate = new List<CrmObjectV2>();
+                    if (viewModel.UpdateAllMatching)
+                    {
+                        toUpdate = matches;
+                    }
+                    else if (viewModel.UpdateFirstMatching || matches.Count == 1)
+                    {
+                        toUpdate = matches.Take(1).ToList();
+                    }
+
                     foreach (var match in toUpdate)
                     {
                         saved.Add(await crmManager.UpdateEntity(module, match.CrmId, values, ct, viewModel.RunFieldFormulas));
                     }
 
-                    if (toUpdate.Count == 0 && viewModel.UpdateAndCreate)
+                    if (matches.Count == 0 && viewModel.UpdateAndCreate)
                     {
                         saved.Add(await crmManager.CreateEntity(module, values, ct, viewModel.RunFieldFormulas));
                     }
@@ -579,7 +590,7 @@ public partial class MainWindow : Window
 
                 foreach (var record in saved)
                 {
-                    foreach (var (relatedModule, ids) in manyToManyRelationIncidentIds)
+                    foreach (var (relatedModule, ids) in manyToManyRelations)
                     {
                         foreach (var id in ids)
                         {
@@ -596,8 +607,8 @@ public partial class MainWindow : Window
             {
                 _testEffectedModules++;
                 viewModel.ResultForSourceURL = ex.ToString();
-                writer.WriteLine("-;-;-;" + string.Join(";", values.Values.Select(x => x.GetStringHelper())).Replace(Environment.NewLine, "") + ";Row " + rowNumber + ": " + ex.Message);
-                await LogCustom(LogEventLevel.Error, "Row Number " + rowNumber + ": " + ex, true);
+                writer.WriteLine("-;-;-;" + string.Join(";", row.RowValues).Replace(Environment.NewLine, "") + ";Row " + row.RowNumber + ": " + ex.Message);
+                await LogCustom(LogEventLevel.Error, "Row Number " + row.RowNumber + ": " + ex, true);
                 if (viewModel.PauseOnException)
                 {
                     await PauseImportAsync();
@@ -801,16 +812,16 @@ public partial class MainWindow : Window
 
     private async Task PauseImportAsync()
     {
-            var beingPaused = await Dispatcher.UIThread.InvokeAsync(() => _viewModel.Paused);
-            if (beingPaused)
-            {
-                return;
-            }
+        var beingPaused = await Dispatcher.UIThread.InvokeAsync(() => _viewModel.Paused);
+        if (beingPaused)
+        {
+            return;
+        }
 
-            await Dispatcher.UIThread.InvokeAsync(() => _viewModel.Paused = true);
-            await LogCustom(LogEventLevel.Information, "CSV import paused", true);
+        await Dispatcher.UIThread.InvokeAsync(() => _viewModel.Paused = true);
+        await LogCustom(LogEventLevel.Information, "CSV import paused");
 
-            await _pauseSemaphore.WaitAsync();
+        await _pauseSemaphore.WaitAsync();
     }
 
     private async void ImportContinue(object? sender, RoutedEventArgs args)
