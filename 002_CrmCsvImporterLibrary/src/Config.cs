@@ -37,7 +37,8 @@ namespace CrmCsvImporterLibrary
             {
                 // Entries whose Active is false or missing are dropped, so an inactive job never
                 // reaches callers. A JSON null gives a null list and the exception below.
-                var configList = JsonSerializer.Deserialize<List<Config>>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, "configs.json")))
+                using var stream = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "configs.json"));
+                var configList = JsonSerializer.Deserialize<List<Config>>(stream)
                     ?.Where(x => x.Active == true)?.ToList();
 
                 if (configList == null)

@@ -473,6 +473,11 @@ namespace CrmCsvImporterLibrary
                 totalEntities = await GetCountForFilter(moduleLower, filterDictionary);
             }
 
+            // The workers run on a token of their own, so a consumer that stops enumerating early
+            // cancels them (see the finally below) instead of leaving them blocked on a full channel.
+            using var workersCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            cancellationToken = workersCts.Token;
+
             int nextPage = 1;
             bool stop = false;
             object gate = new();
@@ -588,7 +593,7 @@ namespace CrmCsvImporterLibrary
 
                             Serilog.Log.Information(
                                 $"Query for {moduleLower} status: " +
-                                $"Remaining time: {remaining.TotalHours:0}h {remaining.Minutes:0}min {remaining.Seconds:0}s. " +
+                                $"Remaining time: {Math.Floor(remaining.TotalHours):0}h {remaining.Minutes:0}min {remaining.Seconds:0}s. " +
                                 $"Progress: {percent:P1} {readCount} / {totalEntities}."
                             );
                         }
@@ -668,7 +673,9 @@ namespace CrmCsvImporterLibrary
                         }
                     }
                 }
-                catch (OperationCanceledException) { /* graceful stop */ }
+                // Only the caller's cancellation (or the early stop below) is a graceful stop; a
+                // request that timed out on every retry fails the query like any other error.
+                catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { /* graceful stop */ }
                 catch (Exception ex)
                 {
                     // The exception is rethrown so that the Task.WhenAll below gives it to the
@@ -691,9 +698,16 @@ namespace CrmCsvImporterLibrary
             // this, ReadAllAsync would never end.
             _ = Task.WhenAll(workers).ContinueWith(_ => channel.Writer.Complete());
 
-            await foreach (var item in channel.Reader.ReadAllAsync(cancellationToken))
+            try
             {
-                yield return item;
+                await foreach (var item in channel.Reader.ReadAllAsync(cancellationToken))
+                {
+                    yield return item;
+                }
+            }
+            finally
+            {
+                workersCts.Cancel();
             }
 
             // This rethrows any worker failure. Until this await, records read so far have already
@@ -732,6 +746,7 @@ namespace CrmCsvImporterLibrary
             }
             catch (Exception ex)
             {
+                response.Dispose();
                 Serilog.Log.Error(ex, $"HTTP status error for URL: {url}");
                 throw new Exception($"HTTP status error {response.StatusCode} for URL: {url}", ex);
             }

@@ -248,7 +248,7 @@ namespace CrmCsvImporterLibrary
                 inputString = Regex.Replace(
                     inputString,
                     pattern,
-                    field.Value ?? $"[null {crmObject.ModuleLower}.{field.Key.ToLower()}]");
+                    (field.Value ?? $"[null {crmObject.ModuleLower}.{field.Key.ToLower()}]").Replace("$", "$$"));
             }
             return inputString;
         }
@@ -588,7 +588,7 @@ namespace CrmCsvImporterLibrary
                 var elapsedTime = DateTime.UtcNow - StartTimeUtc;
                 var estimatedTotal = elapsedTime / progressPercentage;
                 var remainingTime = estimatedTotal - elapsedTime;
-                Log.Information($"{Label} progress: {progress} / {Total} ({progressPercentage:P1}). Remaining {remainingTime.TotalHours:0}h {remainingTime.Minutes}m {remainingTime.Seconds}s.");
+                Log.Information($"{Label} progress: {progress} / {Total} ({progressPercentage:P1}). Remaining {Math.Floor(remainingTime.TotalHours):0}h {remainingTime.Minutes}m {remainingTime.Seconds}s.");
             }
         }
     }

@@ -103,6 +103,42 @@ public class CrmLibraryJobTests : IClassFixture<CrmServerFixture>
         Assert.Equal(130, await crm.GetCountForFilter("tickets", open));
     }
 
+    /// <summary>
+    /// Sends every page request as a request for page 1, so the pages never run out, after a delay.
+    /// </summary>
+    private sealed class EndlessPages(TimeSpan delay) : DelegatingHandler(new HttpClientHandler())
+    {
+        public int Requests;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Interlocked.Increment(ref Requests);
+            await Task.Delay(delay, ct);
+            request.RequestUri = new Uri(System.Text.RegularExpressions.Regex.Replace(request.RequestUri!.AbsoluteUri, @"(number(\]|%5D)=)\d+", "${1}1"));
+            return await base.SendAsync(request, ct);
+        }
+    }
+
+    [Fact]
+    public async Task QueryStopsItsWorkersWhenLeftEarlyAndFailsOnPagesThatTimeOut()
+    {
+        var crm = Login();
+        var auth = crm.HttpClient.DefaultRequestHeaders.Authorization;
+        await crm.CreateEntity("tickets", Values(("title", "Endless")), CancellationToken.None, false);
+        var endless = new EndlessPages(TimeSpan.Zero);
+        crm.HttpClient = new HttpClient(endless) { DefaultRequestHeaders = { Authorization = auth } };
+
+        await foreach (var _ in crm.QueryAsyncYield("tickets", CancellationToken.None, SqlFilter.Eq("title", "Endless"), null, false, 3))
+            break;
+        await Task.Delay(100);
+        var afterStop = endless.Requests;
+        await Task.Delay(500);
+        Assert.Equal(afterStop, endless.Requests);
+
+        crm.HttpClient = new HttpClient(new EndlessPages(Timeout.InfiniteTimeSpan)) { Timeout = TimeSpan.FromMilliseconds(50), DefaultRequestHeaders = { Authorization = auth } };
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Query(crm, "tickets"));
+    }
+
     [Fact]
     public async Task FilterValuesWithUrlCharactersMatch()
     {
