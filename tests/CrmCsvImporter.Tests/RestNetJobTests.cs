@@ -100,6 +100,8 @@ public class RestNetJobTests : IClassFixture<CrmServerFixture>
         var either = _crm.ExtendedSearch(new CrmSearch { Module = Module.Contacts },
             searched & Builders<CrmObject>.Filter.Or(Builders<CrmObject>.Filter.Eq("first_name", "N1"), Builders<CrmObject>.Filter.Eq("first_name", "N4")));
         var limited = _crm.ExtendedSearchYield(new CrmSearch { Module = Module.Contacts, Limit = 3, Buffer = 2 }, searched).SelectMany(x => x).ToList();
+        CrmSearch SortedFirstThree() => new() { Module = Module.Contacts, Limit = 3, Buffer = 2, SortOrder = new CrmSortOrder { Field = ["first_name"] } };
+        var sortedLimited = _crm.ExtendedSearchYield(SortedFirstThree(), searched).SelectMany(x => x).Concat(_crm.ExtendedSearch(SortedFirstThree(), searched));
         var one = _crm.ExtendedSearch<CrmObject>(new CrmSearch { Module = Module.Accounts, Id = account.CrmId, Fields = ["name"] });
         var byName = _crm.ExtendedSearch(new CrmSearch { Module = Module.Accounts }, Builders<CrmObject>.Filter.Eq("name", "Search & \"Co\" + #1"));
         var nested = _crm.ExtendedSearch<CrmObject>(new CrmSearch { Module = Module.Contacts, RootModule = Module.Accounts, Id = account.CrmId });
@@ -110,6 +112,7 @@ public class RestNetJobTests : IClassFixture<CrmServerFixture>
         Assert.Equal(["N5", "N4", "N3", "N2", "N1"], sorted.Select(x => x.Fields["first_name"]));
         Assert.Equal(["N1", "N4"], either.Select(x => x.Fields["first_name"]));
         Assert.Equal(3, limited.Count);
+        Assert.Equal(["N1", "N2", "N3", "N1", "N2", "N3"], sortedLimited.Select(x => x.Fields["first_name"]));
         Assert.Equal(account.CrmId, one.Single().CrmId);
         Assert.Equal(account.CrmId, byName.Single().CrmId);
         Assert.Equal(5, nested.Count);
@@ -159,7 +162,7 @@ public class RestNetJobTests : IClassFixture<CrmServerFixture>
     {
         var quote = new CrmObject { Module = Module.Quotes, Fields = { ["subject"] = "Rows" } };
         quote.Included.Add(new CrmObject { Module = Module.Quote_Rows, Fields = { ["product_name"] = "Bolt", ["quantity"] = "3" } });
-        quote.Included.Add(new CrmObject { Module = Module.Quote_Rows, Fields = { ["product_name"] = "Nut", ["quantity"] = "5" } });
+        quote.Included.Add(new CrmObject { Module = Module.Quote_Rows, Fields = { ["product_name"] = "Nut", ["quantity"] = "5", ["entity_id"] = "" } });
 
         var id = RestManager.CreateWithRowFormulas(_crm.ApiUrl, quote, "quote_rows", "en_us");
 

@@ -5,6 +5,7 @@ using RestNet.Authenticators;
 using RestNet.Core;
 using RestNet.DataObjects;
 using RestNet.Helper;
+using RestNet.Managers;
 
 namespace CrmCsvImporter.Tests;
 
@@ -29,6 +30,13 @@ public class RuleContact
 {
     [CrmFieldName("last_name")] public string? LastName { get; set; }
     [CrmRelation("account")] public RuleAccount? Account { get; set; }
+}
+
+[CrmModule(Module.Tickets)]
+public class RuleTicket
+{
+    [CrmFieldName("title")] public string? Title { get; set; }
+    [CrmRelation("contact")] public RuleContact? Contact { get; set; }
 }
 
 public class RuleDates
@@ -88,6 +96,33 @@ public class RestNetRuleTests : IClassFixture<CrmServerFixture>
         var url = UrlHelper.CreateSearchUrl<RuleContact>(new CrmSearch { Fields = info.GetCrmFields() }, info).ToString();
 
         Assert.StartsWith("/contacts?include=account,account.owner&fields[contacts]=last_name&fields[account]=name,city,description,not_in_schema&fields[users]=name", url);
+        Assert.StartsWith("/tickets?include=contact,contact.account,contact.account.owner&", UrlHelper.CreateSearchUrl<RuleTicket>(new CrmSearch(), Utility.GetObjectInfo(typeof(RuleTicket))).ToString());
+    }
+
+    [Fact]
+    public void ListRecordsTakeOnlyTheIncludedRecordsOfTheirRelationsTypeAndId()
+    {
+        const string withIncluded = "{\"data\":[{\"type\":\"contacts\",\"id\":\"1\",\"attributes\":{\"last_name\":\"A\"},\"relationships\":{\"account\":{\"data\":{\"type\":\"accounts\",\"id\":\"7\"}},\"tickets\":{\"data\":[{\"type\":\"tickets\",\"id\":\"8\"}]}}}]," +
+            "\"included\":[{\"type\":\"users\",\"id\":\"7\",\"attributes\":{\"name\":\"U\"}},{\"type\":\"accounts\",\"id\":\"7\",\"attributes\":{\"name\":\"Acc\"}},{\"type\":\"users\",\"id\":\"8\",\"attributes\":{\"name\":\"V\"}},{\"type\":\"tickets\",\"id\":\"8\",\"attributes\":{\"title\":\"T\"}}]}";
+
+        var record = CrmObject.CreateDynamicData<CrmObject>(null, Module.Contacts, withIncluded).Single();
+        var withoutIncluded = CrmObject.CreateDynamicData<CrmObject>(null, Module.Contacts, withIncluded.Split(",\"included\"")[0] + "}").Single();
+
+        Assert.Equal(["Acc", "T"], record.Included.Select(x => x.Fields.TryGetValue("name", out var name) ? name : x.Fields["title"]));
+        Assert.Equal("A", withoutIncluded.Fields["last_name"]);
+        Assert.Empty(withoutIncluded.Included);
+    }
+
+    [Fact]
+    public void EndpointsAnswerByTheirPlainAddressAndWithoutAnAuthenticator()
+    {
+        var plain = _server.Url.Replace("127.0.0.1", "localhost");
+        RestManager.Register(plain, new CrmAuthenticator(CrmServerFixture.Username, CrmServerFixture.Password));
+        var open = RestManager.NormalizeBaseUrl(plain + "/open");
+        RestManager.Register(open, null!);
+
+        Assert.Contains("\"data\"", RestManager.GetRequest(plain, "accounts"));
+        Assert.Throws<UnknownException>(() => RestManager.PostPatchRequest(open, "accounts", RestSharp.Method.Post, "{}", null!));
     }
 
     [Fact]

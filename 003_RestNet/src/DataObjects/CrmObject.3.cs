@@ -28,7 +28,7 @@ public partial class CrmObject
     {
       foreach (var d in data.data)
       {
-        // Collects, per record, only the included entries whose id matches one of its
+        // Collects, per record, only the included entries whose type and id match one of its
         // relationships.
         dynamic extra = new JArray();
         if (d.relationships != null)
@@ -49,7 +49,7 @@ public partial class CrmObject
                 {
                 foreach (dynamic inc in data.included)
                 {
-                if (v.id == inc.id)
+                if (v.id == inc.id && v.type == inc.type)
                 {
                   extra.Add(inc);
                 }
@@ -60,7 +60,7 @@ public partial class CrmObject
               {
                 foreach (dynamic inc in data.included)
                 {
-                if (f.data.id == inc.id)
+                if (f.data.id == inc.id && f.data.type == inc.type)
                 {
                   extra.Add(inc);
                 }

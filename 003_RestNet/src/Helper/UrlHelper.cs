@@ -230,9 +230,9 @@ public static class UrlHelper
 
     /// <summary>
     /// Adds dotted include paths such as ",parent.child" for relations that have their own
-    /// relations; recursion covers deeper levels.
+    /// relations; recursion covers deeper levels, each under its full path (",parent.child.grandchild").
     /// </summary>
-    private static void IncludeDeeperRelationModules(CrmObjectInfo itemInfo, StringBuilder searchUrl)
+    private static void IncludeDeeperRelationModules(CrmObjectInfo itemInfo, StringBuilder searchUrl, string prefix = "")
     {
         if (itemInfo.Relations.Any(i => i.Relations.Any()))
         {
@@ -241,10 +241,10 @@ public static class UrlHelper
                 if (nestedRelation.Relations.Count() != 0)
                 {
                     searchUrl.Append("," + string.Join(",",
-                                         nestedRelation.Relations.Select(item => $"{nestedRelation.RelationMethod.ToLower()}." + item.RelationMethod.ToString().ToLower()).ToList()));
+                                         nestedRelation.Relations.Select(item => $"{prefix}{nestedRelation.RelationMethod.ToLower()}." + item.RelationMethod.ToString().ToLower()).ToList()));
                 }
 
-                IncludeDeeperRelationModules(nestedRelation, searchUrl);
+                IncludeDeeperRelationModules(nestedRelation, searchUrl, $"{prefix}{nestedRelation.RelationMethod.ToLower()}.");
             }
         }
     }

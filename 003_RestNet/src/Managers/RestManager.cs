@@ -93,7 +93,7 @@ namespace RestNet.Managers
         {
             var endpoint = GetEndpointOrThrow(baseUrl);
 
-            var rest = new RestClient(endpoint.BaseUrl);
+            using var rest = new RestClient(endpoint.BaseUrl);
             var request = new RestRequest(string.IsNullOrWhiteSpace(module) ? "schema" : "schema/" + module.ToLowerInvariant())
             {
                 RequestFormat = DataFormat.Json
@@ -103,6 +103,8 @@ namespace RestNet.Managers
             endpoint.Auth?.Authenticate(rest, request, endpoint.BaseUrl);
 
             var response = rest.Execute(request);
+            if (!response.IsSuccessful)
+                throw new CrmException($"Schema request failed ({(int)response.StatusCode}): {response.Content}");
             return response.Content ?? string.Empty;
         }
 
@@ -220,7 +222,8 @@ namespace RestNet.Managers
         {
             // Registering an endpoint that already exists does nothing, so the first authenticator
             // wins. The check and the set are two separate steps and do not form one atomic
-            // operation. The key is stored exactly as given.
+            // operation. The key is stored in its normalized API root form, as every lookup asks for it.
+            baseUrl = NormalizeBaseUrl(baseUrl);
             if (!_endpoints.ContainsKey(baseUrl))
                 _endpoints[baseUrl] = new Endpoint(baseUrl, authenticator);
         }
@@ -257,7 +260,7 @@ namespace RestNet.Managers
         {
             var endpoint = GetEndpointOrThrow(baseUrl);
 
-            var restClient = new RestClient(endpoint.BaseUrl);
+            using var restClient = new RestClient(endpoint.BaseUrl);
             var request = new RestRequest(searchUrl)
             {
                 RequestFormat = DataFormat.Json
@@ -305,7 +308,7 @@ namespace RestNet.Managers
             if (!string.IsNullOrWhiteSpace(runFormulaLanguage))
                 data = RunFormulaeUsing(baseUrl, method, data, runFormulaLanguage);
 
-            var restClient = new RestClient(baseUrl);
+            using var restClient = new RestClient(baseUrl);
 
             // Splits at the first '?' only, giving the resource path and at most one query string.
             // Empty parts are dropped, so "records?" yields just "records", with no tail.
@@ -316,8 +319,7 @@ namespace RestNet.Managers
             primaryRequest.AddHeader("accept", "application/vnd.api+json");
 
             var endpoint = GetEndpointOrThrow(baseUrl);
-            // Auth is used without a null check here, unlike the other requests.
-            endpoint.Auth.Authenticate(restClient, primaryRequest, endpoint.BaseUrl);
+            endpoint.Auth?.Authenticate(restClient, primaryRequest, endpoint.BaseUrl);
 
             var primaryResponse = restClient.Execute(primaryRequest);
 
@@ -413,7 +415,7 @@ namespace RestNet.Managers
 
             // Endpoint for local post_save / post_create formulas
             var fullUrl = $"{baseUrl}fieldformulas?lang={runFormulaLanguage}";
-            var restClient = new RestClient(fullUrl);
+            using var restClient = new RestClient(fullUrl);
 
             // Methods other than POST and PATCH run no formulas, but they still go through the
             // attribute merge below.
@@ -633,7 +635,7 @@ namespace RestNet.Managers
         /// <exception cref="UnknownException"></exception>
         public static FileUploadResponse FileUploadRequest(string baseUrl, string url, string path)
         {
-            var restClient = new RestClient(baseUrl);
+            using var restClient = new RestClient(baseUrl);
             var request = new RestRequest(url, Method.Post);
             request.AlwaysMultipartFormData = true;
             request.RequestFormat = DataFormat.Json;
@@ -672,7 +674,7 @@ namespace RestNet.Managers
         /// <exception cref="UnknownException"></exception>
         public static string DeleteRequest(string baseUrl, string url)
         {
-            var restClient = new RestClient(baseUrl);
+            using var restClient = new RestClient(baseUrl);
             var request = new RestRequest(url, Method.Delete)
             {
                 RequestFormat = DataFormat.Json
@@ -714,7 +716,7 @@ namespace RestNet.Managers
             // The leading slash is trimmed so that baseUrl, which ends with "/", plus resourceUrl
             // gives one slash between them.
             resourceUrl = resourceUrl.TrimStart('/');
-            var restClient = new RestClient(baseUrl + resourceUrl);
+            using var restClient = new RestClient(baseUrl + resourceUrl);
             var request = new RestRequest
             {
                 Method = method,
@@ -1033,7 +1035,7 @@ namespace RestNet.Managers
                 var initialRequest = InitialRequestWithRowData(crmObject.Included.Where(x => x.ModuleLower == rowModuleAsLowercase), dataJson, langCode);
 
                 var endpoint = GetEndpointOrThrow(baseUrl);
-                var initialRestClient = new RestClient(baseUrl);
+                using var initialRestClient = new RestClient(baseUrl);
                 endpoint.Auth?.Authenticate(initialRestClient, initialRequest, endpoint.BaseUrl);
 
                 var initialResponse = initialRestClient.Execute(initialRequest);
@@ -1172,7 +1174,7 @@ namespace RestNet.Managers
             string finalJson;
 
             var fieldFormulasUrl = baseUrl + "fieldformulas?lang=" + langCode;
-            var restClientPatch = new RestClient(fieldFormulasUrl);
+            using var restClientPatch = new RestClient(fieldFormulasUrl);
             if (onCreateJObject?["data"]?["attributes"] == null)
                 finalJson = RunPatchFormulas(baseUrl, alteredData, restClientPatch);
             else
@@ -1234,9 +1236,9 @@ namespace RestNet.Managers
             request.AddParameter("application/vnd.api+json", afterSavedData, ParameterType.RequestBody);
             request.AddHeader("Accept", "application/vnd.api+json");
 
-            var restClientSaveEntity = new RestClient(baseUrl);
+            using var restClientSaveEntity = new RestClient(baseUrl);
             var endpoint = GetEndpointOrThrow(baseUrl);
-            endpoint.Auth.Authenticate(restClientSaveEntity, request, endpoint.BaseUrl);
+            endpoint.Auth?.Authenticate(restClientSaveEntity, request, endpoint.BaseUrl);
 
             // The entity is saved first because each row needs its id as entity_id.
             var response = restClientSaveEntity.Execute(request);
@@ -1268,9 +1270,9 @@ namespace RestNet.Managers
                             rowObj.Fields.Add(rowKvp.Key, rowKvp.Value);
                     }
 
-                    // Links the row to the entity that was just created. A row field that is
-                    // already named entity_id makes Add throw.
-                    rowObj.Fields.Add("entity_id", crmId);
+                    // Links the row to the entity that was just created, in place of any entity_id
+                    // the row already carries.
+                    rowObj.Fields["entity_id"] = crmId;
                     try
                     {
                         // Save objects 

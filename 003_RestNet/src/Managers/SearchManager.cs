@@ -51,7 +51,10 @@ public class SearchManager
                 tempBuffer = search.Limit.Value - offset;
             }
             
-            search.Buffer = tempBuffer;
+            // Under the caller's sort order pages are found by their number, so the page size
+            // stays and the last page is cut after it is read.
+            if (search.SortOrder == null)
+                search.Buffer = tempBuffer;
             search.PageNumber = pageNumber;
             search.LastId = lastId;
             
@@ -67,6 +70,7 @@ public class SearchManager
                 data = typeof(T) == typeof(CrmObject) ? 
                     CrmObject.CreateDynamicData<T>(search.Id, search.Module, result, search.RootModule) : 
                     JsonHelper.JsonApiDeserialize<List<T>>(result);
+                data = data.Take(tempBuffer).ToList();
                 if (data.Count > 0)
                 {
                     hasData = true;
@@ -88,15 +92,8 @@ public class SearchManager
 
             if (hasData)
             {
-                if (useGivenSortOrder)
-                {
-                    pageNumber++;
-                }
-                else
-                {
-                    offset = pageNumber * initBuffer;
-                    pageNumber++;
-                }
+                offset = pageNumber * initBuffer;
+                pageNumber++;
                 
                 yield return data;
                 
@@ -143,7 +140,10 @@ public class SearchManager
                 tempBuffer = search.Limit.Value - offset;
             }
             
-            search.Buffer = tempBuffer;
+            // Under the caller's sort order pages are found by their number, so the page size
+            // stays and the last page is cut after it is read.
+            if (search.SortOrder == null)
+                search.Buffer = tempBuffer;
             search.PageNumber = pageNumber;
             search.LastId = lastId;
             
@@ -160,6 +160,7 @@ public class SearchManager
                 data = typeof(T) == typeof (CrmObject) ? 
                     CrmObject.CreateDynamicData<T>(search.Id, search.Module, result, search.RootModule) : 
                     JsonHelper.JsonApiDeserialize<List<T>>(result);
+                data = data.Take(tempBuffer).ToList();
                 
                 if (data.Count > 0)
                 {
