@@ -103,6 +103,24 @@ public class ImportJobTests
     }
 
     [AvaloniaFact]
+    public async Task RelationColumnOnTheNameFieldLooksUpByItsValue()
+    {
+        await _crm.AuthenticateCrmManager();
+        var owner = (await _crm.CreateEntity("users", new() { ["name"] = "Name Owner".ToJsonHelper() }, CancellationToken.None, false)).CrmId;
+        var window = Open(_server.Url);
+        await LoadHeader(window, WriteCsv("name,city\nName Owner,Name City\n"), "accounts");
+        var name = Column(window, "name");
+        (name.IsRelationChecked, name.SelectedRelationModule) = (true, "users");
+        name.SelectedFieldForModule = new() { DatabaseName = "name" };
+
+        await Import(window);
+
+        var account = (await _crm.QueryAsyncYield("accounts", CancellationToken.None, SqlFilter.Eq("city", "Name City")).ToListAsync()).Single();
+        Assert.Equal(owner, account.Fields["name"].GetString());
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task TestImportSavesOnlyTheFirstRowAndShowsItsFailure()
     {
         var window = Open(_server.Url);
@@ -166,6 +184,11 @@ public class ImportJobTests
         await Task.Delay(300);
         Assert.InRange((await Contacts("Paused")).Count, 300, 599);
         Assert.True(vm.ImportCanStart);
+
+        (vm.RangeEndInt, vm.PrintFullLogsToUi) = (250, true);
+        Click(window, "START IMPORT");
+        await Call<Task>(window, "ImportCsv", 0);
+        await Until(() => vm.LogsText.Contains("Imported rows: 250, Failed rows: 0"));
         window.Close();
     }
 }

@@ -50,9 +50,10 @@ public class WindowJobTests
     [AvaloniaFact]
     public async Task LoginShowsItsStatusAndAsksForThePinWhenTheCrmDoes()
     {
-        var window = Open(_server.Url);
+        var window = Open(_server.Url + "/");
         Click(window, "TEST CRM LOGIN");
         await Until(() => Vm(window).LoginStatus.StartsWith("✅"));
+        Assert.False((await window.GetCrmManager()).isNew);
 
         var pinWindow = Open(await _server.StartAsync("--pin", "4321"));
         Click(pinWindow, "TEST CRM LOGIN");
@@ -65,6 +66,7 @@ public class WindowJobTests
         var wrong = Open(_server.Url, "wrong");
         Click(wrong, "TEST CRM LOGIN");
         await Until(() => Vm(wrong).LoginStatus.StartsWith("🚫") && Vm(wrong).LogsText.Contains("CRM login failed"));
+        await Assert.ThrowsAsync<HttpRequestException>(() => wrong.GetCrmManager());
         foreach (var open in new[] { window, pinWindow, wrong })
             open.Close();
     }
@@ -74,6 +76,8 @@ public class WindowJobTests
     {
         var window = Open(_server.Url);
         var csv = WriteCsv("first_name,Last name,company\nAda,Lovelace,Engines\nGrace,Hopper,Navy\nAlan,Turing,Bletchley\n");
+        Vm(window).SelectedCrmModule = "contacts";
+        Assert.False(Vm(window).ImportCanStart);
 
         await LoadHeader(window, csv, "contacts");
         var vm = Vm(window);
@@ -128,6 +132,20 @@ public class WindowJobTests
         Vm(reopened).SaveSettingsToFileOnClose = false;
         reopened.Close();
         await Until(() => !File.Exists(AppFile("currentUiSettings.json")));
+
+        var unsaved = new MainWindow { DataContext = new MainWindowViewModel() };
+        unsaved.Show();
+        Vm(unsaved).SaveSettingsToFileOnClose = true;
+        Directory.CreateDirectory(AppFile("currentUiSettings.json"));
+        try
+        {
+            unsaved.Close();
+            await Until(() => !unsaved.IsVisible, 5);
+        }
+        finally
+        {
+            Directory.Delete(AppFile("currentUiSettings.json"));
+        }
         File.Delete(AppFile("crmOptionsHistory.json"));
     }
 }

@@ -89,8 +89,8 @@ public partial class MainWindowViewModel : ViewModelBase {
 	private string crmPassword = "";
 
 	/// <summary>
-	/// The default text is a sentinel that CrmImportSettingsEnabled compares literally, so changing
-	/// one string means changing the other. A blank path counts as no file too.
+	/// The default text is a sentinel that CrmImportSettingsEnabled and ImportCanStart compare
+	/// literally, so changing one string means changing the others. A blank path counts as no file too.
 	/// </summary>
 	[ObservableProperty] [property: SaveSetting] [NotifyPropertyChangedFor(nameof(CrmImportSettingsEnabled))] [NotifyPropertyChangedFor(nameof(ImportFunctionsEnabled))] [NotifyPropertyChangedFor(nameof(ImportCanStart))]
 	private string csvFileFullPath = "NO FILE IS SELECTED";
@@ -148,7 +148,7 @@ public partial class MainWindowViewModel : ViewModelBase {
 		get { return CrmImportSettingsEnabled && PreviewTableEnabled; }
 	}
 	public bool ImportCanStart {
-		get { return !string.IsNullOrWhiteSpace(SelectedCrmModule) && !string.IsNullOrWhiteSpace(CsvFileFullPath) && !Importing; }
+		get { return !string.IsNullOrWhiteSpace(SelectedCrmModule) && !string.IsNullOrWhiteSpace(CsvFileFullPath) && CsvFileFullPath != "NO FILE IS SELECTED" && !Importing; }
 	}
 	public bool ImportCanPause {
 		get { return Importing && !Paused; }

@@ -199,14 +199,13 @@ public partial class MainWindow : Window
                             continue;
                         }
 
+                        // The record goes on to the formulas and is added once, at the end.
                         record.GetType()
                             .GetProperty("id")?
                             .SetValue(record, id);
-
-                        recordsToCreate.Add(record);
                         break;
                     case false:
-                        continue;
+                        break;
                 }
 
                 switch (getUpdateAllMatching())
@@ -235,7 +234,8 @@ public partial class MainWindow : Window
 
                         foreach (var id2 in idList)
                         {
-                            var newRecord = record;
+                            // Each matching id gets a copy of its own, so the ids are not overwritten.
+                            var newRecord = JsonSerializer.Deserialize<CrmObjectV2>(JsonSerializer.Serialize(record));
 
                             if (newRecord is not null)
                             {
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
 
                         continue;
                     case false:
-                        continue;
+                        break;
                 }
 
                 switch (getUpdateFirstMatching())
@@ -272,14 +272,13 @@ public partial class MainWindow : Window
                             continue;
                         }
 
+                        // The record goes on to the formulas and is added once, at the end.
                         record.GetType()
                             .GetProperty("id")?
                             .SetValue(record, id);
-
-                        recordsToCreate.Add(record);
                         break;
                     case false:
-                        continue;
+                        break;
                 }
 
                 switch (getUpdateAllMatching())
@@ -306,7 +305,8 @@ public partial class MainWindow : Window
 
                         foreach (var id2 in idList)
                         {
-                            var newRecord = record;
+                            // Each matching id gets a copy of its own, so the ids are not overwritten.
+                            var newRecord = JsonSerializer.Deserialize<CrmObjectV2>(JsonSerializer.Serialize(record));
 
                             if (newRecord is not null)
                             {
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
 
                         continue;
                     case false:
-                        continue;
+                        break;
                 }
 
                 if (getRunFieldFormulas())
@@ -439,7 +439,7 @@ public partial class MainWindow : Window
                     _viewModel.AddLogPaneText("Debug", "Loading progress data & restarting");
                     await LoadProgressDataSave();
 
-                    _viewModel.CanSave = false;
+                    _viewModel.CanRestart = false;
                     break;
                 }
             }
@@ -499,6 +499,18 @@ public partial class MainWindow : Window
             var maxConcurrency = _viewModel.PauseOnException ? 1 : 3;
             var semaphore = new SemaphoreSlim(maxConcurrency);
             var cancellation = new CancellationTokenSource();
+            var skippedRowsGate = new object();
+
+            // A handled row leaves the skipped set. Up to three row tasks do this at once, so the
+            // set is replaced under a lock, keeping every other row.
+            void RemoveFromSkippedRows(CrmObjectV2 row)
+            {
+                lock (skippedRowsGate)
+                {
+                    if (_viewModel.FileSkippedRows.Records is { } rows)
+                        _viewModel.FileSkippedRows = _viewModel.FileSkippedRows with { Records = new ConcurrentBag<CrmObjectV2>(rows.Where(x => x != row)) };
+                }
+            }
 
             foreach (var record in _viewModel.RecordsToCreate.Records!)
             {
@@ -601,10 +613,8 @@ public partial class MainWindow : Window
                                     $"Record {record[0]} already exists in {getSelectedCrmModule()}, record {record[0]} of {_viewModel.RecordsToCreate.Records.Count}");
                                 _viewModel.SkipCount = skipCount;
 
-                                // ConcurrentBag.TryTake removes an arbitrary item. This shrinks
-                                // the remaining skipped count rather than removing this particular
-                                // row.
-                                _viewModel.FileSkippedRows.Records?.TryTake(out _);
+                                // This row, and no other, leaves the skipped set.
+                                RemoveFromSkippedRows(record);
                                 return null;
                             }
 
@@ -699,7 +709,7 @@ public partial class MainWindow : Window
 
                             if (createOrUpdateRecord.Success)
                             {
-                                _viewModel.FileSkippedRows.Records?.TryTake(out _);
+                                RemoveFromSkippedRows(record);
 
                                 _viewModel.AddLogPaneText("Information",
                                     $"Record {record["id"]} created/updated successfully, record {record["id"]} of {_viewModel.File?.File.StreamsCount}, record {record["id"]} of {_viewModel.RecordsToCreate.Records.Count}");
@@ -730,6 +740,9 @@ public partial class MainWindow : Window
                     // succeeded, returned null or faulted. Moving this into the row task would
                     // leak a slot on every exception and eventually stall the WaitAsync loop.
                     semaphore.Release();
+
+                    // The row's result is handed on, so the summary below can count it.
+                    return t.IsCompletedSuccessfully ? t.Result : null;
                 }, ct);
 
                 tasks.Add(task);
@@ -750,7 +763,7 @@ public partial class MainWindow : Window
             List<(string, RecordResponse)> errors = [];
 
             foreach (var response in tasks.Where(x => x is Task<RecordResponse> task &&
-                                                      task.Result.Success is false).Cast<Task<RecordResponse>>())
+                                                      task.Result?.Success is false).Cast<Task<RecordResponse>>())
             {
                 var result = await response;
 
@@ -778,7 +791,7 @@ public partial class MainWindow : Window
             ];
 
             var processedRecords = tasks.Where(x => x is Task<RecordResponse> task &&
-                                                    task.Result.Success is true);
+                                                    task.Result?.Success is true);
 
             _viewModel.AddLogPaneText("Information",
                 $"Import completed, processed {processedRecords.Count()} records successfully, {errors.Count} records failed out of {_viewModel.RecordsToCreate.Records.Count} skipped rows, with {otherErrors.Length} unknown errors");

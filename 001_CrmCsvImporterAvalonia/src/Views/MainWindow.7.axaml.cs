@@ -49,14 +49,17 @@ public partial class MainWindow : Window
 					File.Delete(GetCurrentSettingsFilePath());
 
 			await LogCustom(LogEventLevel.Information, "CRM CSV Importer program closed successfully.", true);
-			// Unhook before closing so this handler does not cancel the close again.
-			this.Closing -= MainWindow_Closing;
-			this.Close();
-			return;
 		}
 		catch (Exception ex)
 		{
 			await LogCustom(LogEventLevel.Error, ex.ToString(), true);
+		}
+		finally
+		{
+			// Unhook before closing so this handler does not cancel the close again.
+			// The window closes even when the settings could not be saved or deleted.
+			this.Closing -= MainWindow_Closing;
+			this.Close();
 		}
 	}
 

@@ -250,11 +250,11 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ImportCsv(int limit)
     {
+        // The previous run is cancelled and awaited before a new token source replaces _cts.
+        // Importing is set after it, so that the old run's finally cannot clear it for this one.
+        await TryCancelCurrentTask();
         _viewModel.Importing = true;
         _viewModel.ImportStartTime = DateTime.Now;
-
-        // The previous run is cancelled and awaited before a new token source replaces _cts.
-        await TryCancelCurrentTask();
         _cts = new CancellationTokenSource();
         CancellationToken ct = _cts.Token;
 
@@ -289,7 +289,6 @@ public partial class MainWindow : Window
                         }
                         else if (test == "name")
                         {
-                            column.UseCustomRelationFilter = true;
                             var addSpaceWords = new List<string>() { "BOO", "RAOA", "ASOA", "TOOA", "HO", "KY" };
                             var split = "PARSED_VALUE_HERE".Split(',');
                             if (split.Length >= 3)
@@ -321,6 +320,8 @@ public partial class MainWindow : Window
                                 split[i] = "{\"$like\":[\"name\",\"" + split[i].Trim() + "%\"]}";
                             }
 
+                            // Custom-filter mode is turned on only once its filter is built.
+                            column.UseCustomRelationFilter = true;
                             column.RelationFilterString = $"filter={{\"$and\":[{String.Join(',', split)}]}}";
                         }
                     }
@@ -920,8 +921,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// The semaphore serializes creation and login. Any change of URL, username or password creates
     /// and authenticates a new manager, and each comparison is skipped once an earlier one already
-    /// differs. View-model values are read through the dispatcher because callers run on the thread
-    /// pool.
+    /// differs; the URL is compared without its trailing slashes, as it is stored. View-model values
+    /// are read through the dispatcher because callers run on the thread pool.
     /// </summary>
     public async Task<(CrmManager, bool isNew)> GetCrmManager()
     {
@@ -930,7 +931,7 @@ public partial class MainWindow : Window
         {
             var isNew = false;
             var alteredCrmUrl = _savedCrmManager is null ||
-                        _savedCrmManager.Url != await Dispatcher.UIThread.InvokeAsync(() => _viewModel.CrmUrl);
+                        _savedCrmManager.Url != await Dispatcher.UIThread.InvokeAsync(() => _viewModel.CrmUrl.TrimEnd('/'));
             var alteredCrmUsername = alteredCrmUrl ||
                         _savedCrmManager!.Username != await Dispatcher.UIThread.InvokeAsync(() => _viewModel.CrmUsername);
             var alteredCrmPassword = alteredCrmUsername ||
@@ -970,6 +971,8 @@ public partial class MainWindow : Window
         catch
         {
             // The failed status is shown, and the exception is rethrown so callers still see it.
+            // The manager that failed to log in is dropped, so the next call logs in again.
+            _savedCrmManager = null;
             await Dispatcher.UIThread.InvokeAsync(() => _viewModel.LoginStatus = $"🚫 Login failed at {DateTime.Now:yyyy-MM-dd' 'HH':'mm':'ss}");
             throw;
         }
