@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         return values;
     }
     
-    private async void Button_Click_4(object sender, RoutedEventArgs e)
+    private async void UpdateButton_Clicked(object sender, RoutedEventArgs e)
     {
         // Exceptions must be caught inside async void handlers, since they cannot reach a caller.
         try
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         }
     }
     
-    private async void Button_Click_5(object sender, RoutedEventArgs e)
+    private async void TestLoginButton_Clicked(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         }
     }
     
-    private void Button_Click_6(object sender, RoutedEventArgs e)
+    private void EmailRegexButton_Clicked(object sender, RoutedEventArgs e)
     {
         if (sender is Control control && control.DataContext is ColumnNameSelectable map)
         {
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Button_Click_7(object sender, RoutedEventArgs e)
+    private void PhoneRegexButton_Clicked(object sender, RoutedEventArgs e)
     {
         if (sender is Control control && control.DataContext is ColumnNameSelectable map)
         {

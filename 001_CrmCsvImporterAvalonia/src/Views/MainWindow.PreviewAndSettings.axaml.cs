@@ -301,7 +301,7 @@ public partial class MainWindow : Window
 
     return SqlFilter.And(matchRowFilters);
   }
-  private async void Button_Click_1(object? sender, RoutedEventArgs e)
+  private async void OpenLogFolderButton_Clicked(object? sender, RoutedEventArgs e)
   {
     try
     {
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
   {
     return Path.Combine(AppContext.BaseDirectory, _crmOptionsHistoryFileName);
   }
-  private async void Button_Click_2(object? sender, RoutedEventArgs e)
+  private async void SaveSettingsButton_Clicked(object? sender, RoutedEventArgs e)
   {
     try
     {
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
       await LogCustom(LogEventLevel.Error, ex.ToString(), true);
     }
   }
-  private async void Button_Click_3(object? sender, RoutedEventArgs e)
+  private async void LoadSettingsButton_Clicked(object? sender, RoutedEventArgs e)
   {
     try
     {
