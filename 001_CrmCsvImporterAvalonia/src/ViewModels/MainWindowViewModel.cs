@@ -171,7 +171,7 @@ public partial class MainWindowViewModel : ViewModelBase {
 	/// <summary>
 	/// The error text of a failed import run.
 	/// </summary>
-	public string ResultForSourceURL { get; set; } = "";
+	public string ImportErrorText { get; set; } = "";
 	public DateTime ImportStartTime { get; set; }
 	/// <summary>
 	/// Rows the import has handled.

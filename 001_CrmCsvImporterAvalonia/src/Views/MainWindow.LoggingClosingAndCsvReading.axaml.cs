@@ -31,7 +31,7 @@ public partial class MainWindow : Window
 	{
 		try
 		{
-			Log.ForContext("ShowInUi", alwaysShowInUi == true || UiVerboseEnabled == true)
+			Log.ForContext(Helpers.ShowInUi, alwaysShowInUi == true || UiVerboseEnabled == true)
 				.Write(logEventLevel, logTextLine);
 		}
 		catch { }

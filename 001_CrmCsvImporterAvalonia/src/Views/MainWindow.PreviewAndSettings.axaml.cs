@@ -296,7 +296,7 @@ public partial class MainWindow : Window
 
     object[] matchRowFilters = [.. matchColumnsWithData.Select(column =>
     {
-      return (Dictionary<string, object?>)SqlFilter.Eq(column.SelectedFieldNameDataContainer!.DatabaseName, (object)rowDataByColumn[column.SelectedFieldNameDataContainer.DatabaseName])!;
+      return SqlFilter.Eq(column.SelectedFieldNameDataContainer!.DatabaseName, rowDataByColumn[column.SelectedFieldNameDataContainer.DatabaseName]);
     })];
 
     return SqlFilter.And(matchRowFilters);
@@ -338,9 +338,9 @@ public partial class MainWindow : Window
         return;
       }
 
-      var pathRaww = file.TryGetLocalPath() ?? throw new Exception("No local path available");
+      var path = file.TryGetLocalPath() ?? throw new Exception("No local path available");
 
-      await SaveCurrentSettings(pathRaww);
+      await SaveCurrentSettings(path);
     }
     catch (Exception ex)
     {
@@ -360,8 +360,8 @@ public partial class MainWindow : Window
       });
       if (result.Count == 1)
       {
-        var pathw = result[0].TryGetLocalPath() ?? throw new InvalidOperationException("Selected file has no local path");
-        await LoadSavedSettings(pathw);
+        var path = result[0].TryGetLocalPath() ?? throw new InvalidOperationException("Selected file has no local path");
+        await LoadSavedSettings(path);
       }
     }
     catch (Exception ex)

@@ -58,8 +58,6 @@ public partial class MainWindow : Window
 
         Func<bool> getUpdateFirstMatching = () => _viewModel.UpdateFirstMatching;
 
-        Func<bool> getUpdateAllMatching2 = () => _viewModel.UpdateAllMatching;
-
         Func<bool> getRunFieldFormulas = () => _viewModel.RunFieldFormulas;
 
         Func<bool> importingFalse = () => _viewModel.Importing = false;

@@ -37,8 +37,8 @@ public partial class MainWindow : Window
     private bool _updateChecking;
 
     // import counters: rows received, rows that failed, and whether a test import failed
-    private int _testCasesRecieved;
-    private int _testEffectedModules;
+    private int _receivedRows;
+    private int _failedRows;
     private bool _importFirstOnlyFailed;
 
     // log timer
@@ -58,13 +58,13 @@ public partial class MainWindow : Window
         get 
         { 
             // DataContext can only be read on the UI thread; the import asks for it from the pool.
-            var temp = Dispatcher.UIThread.CheckAccess() ? DataContext as MainWindowViewModel : Dispatcher.UIThread.Invoke(() => DataContext as MainWindowViewModel);
-            if (temp is null)
+            var viewModel = Dispatcher.UIThread.CheckAccess() ? DataContext as MainWindowViewModel : Dispatcher.UIThread.Invoke(() => DataContext as MainWindowViewModel);
+            if (viewModel is null)
             {
                 throw new Exception("viewmodel was not as expected");
             }
 
-            return temp;
+            return viewModel;
         }
     }
 
@@ -114,10 +114,10 @@ public partial class MainWindow : Window
 
         try
         {
-            // 2) drain existing UI entries to keep memory bounded
+            // drain existing UI entries to keep memory bounded
             const int MaxUi = 20;
 
-            // 1) drain producer → UI collection (fast, UI-thread only)
+            // drain producer → UI collection (fast, UI-thread only)
             while (Program.LogsForInternalStorageBeforeUiPrint.TryDequeue(out var log))
             {
                 Program.LogsToShowInUi.Add(log);
@@ -262,32 +262,32 @@ public partial class MainWindow : Window
         {
             try
             {
-                _testCasesRecieved = 0;
-                _testEffectedModules = 0;
+                _receivedRows = 0;
+                _failedRows = 0;
                 _importFirstOnlyFailed = false;
 
                 foreach (var column in _viewModel.PreviewGridColumns)
                 {
-                    var test = column.SelectedFieldNameDataContainer?.DatabaseName;
-                    if (column.IsRelationChecked && IsValidColumnName(test))
+                    var fieldName = column.SelectedFieldNameDataContainer?.DatabaseName;
+                    if (column.IsRelationChecked && IsValidColumnName(fieldName))
                     {
-                        if (test == "primary_email")
+                        if (fieldName == "primary_email")
                         {
                             column.UseCustomRelationFilter = true;
                             // The doubled braces in the interpolated string produce single braces,
                             // giving filter={"$eq":["email",{PARSED_VALUE_HERE}]}.
-                            column.RelationFilterString = $"filter={{\"$eq\":[\"{test}\",{{PARSED_VALUE_HERE}}]}}";
+                            column.RelationFilterString = $"filter={{\"$eq\":[\"{fieldName}\",{{PARSED_VALUE_HERE}}]}}";
                             column.RegexString = EmailRegex;
                             column.IsRegexChecked = true;
                         }
-                        else if (test == "email")
+                        else if (fieldName == "email")
                         {
                             column.UseCustomRelationFilter = true;
-                            column.RelationFilterString = $"filter={{\"$eq\":[\"{test}\",{{PARSED_VALUE_HERE}}]}}";
+                            column.RelationFilterString = $"filter={{\"$eq\":[\"{fieldName}\",{{PARSED_VALUE_HERE}}]}}";
                             column.RegexString = EmailRegex;
                             column.IsRegexChecked = true;
                         }
-                        else if (test == "name")
+                        else if (fieldName == "name")
                         {
                             var addSpaceWords = new List<string>() { "BOO", "RAOA", "ASOA", "TOOA", "HO", "KY" };
                             var split = "PARSED_VALUE_HERE".Split(',');
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
                     {
                         ct.ThrowIfCancellationRequested(); // cancel / interrupt
                         await WaitIfPausedAsync(ct);
-                        _testCasesRecieved++; // testing only
+                        _receivedRows++;
 
                         // module starts empty, so the first row always loads the schema. When the
                         // selected module changes, the pending batch is sent under the old module
@@ -424,13 +424,13 @@ public partial class MainWindow : Window
                                 writer.WriteLine("-;-;-;" + row.Replace(Environment.NewLine, "") + ";Row " + item.RowNumber + ": At least one field has too long string for fields with defined max limit");
                             }
 
-                            _testEffectedModules++;
+                            _failedRows++;
                             continue;
                         }
 
                         if (_viewModel.SelectedCrmModule is null)
                         {
-                            _viewModel.ResultForSourceURL = "CRM module has not been selected. Please make sure the selection display does not say \"" + CannotGetFields + "\"";
+                            _viewModel.ImportErrorText = "CRM module has not been selected. Please make sure the selection display does not say \"" + CannotGetFields + "\"";
                             ImportCancel(null, null);
                             return;
                         }
@@ -463,12 +463,12 @@ public partial class MainWindow : Window
 
                         if (limit == 1)
                         {
-                            _viewModel.ResultForSourceURL = exception;
+                            _viewModel.ImportErrorText = exception;
                             _importFirstOnlyFailed = true;
                             break;
                         }
 
-                        _testEffectedModules++;
+                        _failedRows++;
                         if (_viewModel.PauseOnException)
                         {
                             await PauseImportAsync();
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
                         // hours, minutes and seconds.
                         var passedTime = TimeSpan.FromSeconds((int)((DateTime.Now - _viewModel.ImportStartTime).TotalSeconds));
                         // Imported rows are the received rows minus the failed-row counter.
-                        await LogCustom(LogEventLevel.Warning, $"Import process finished. Operation took {passedTime.Days} days, {passedTime.Hours} hours, {passedTime.Minutes} minutes, {passedTime.Seconds} seconds\nImported rows: {_testCasesRecieved - _testEffectedModules}, Failed rows: {_testEffectedModules}");
+                        await LogCustom(LogEventLevel.Warning, $"Import process finished. Operation took {passedTime.Days} days, {passedTime.Hours} hours, {passedTime.Minutes} minutes, {passedTime.Seconds} seconds\nImported rows: {_receivedRows - _failedRows}, Failed rows: {_failedRows}");
 
                         await SaveCurrentSettings(_viewModel.ErrorRowsExportFilePath);
                     }
@@ -529,7 +529,7 @@ public partial class MainWindow : Window
                 await LogCustom(LogEventLevel.Error, "Row import FAILED: " + ex);
                 await LogCustom(LogEventLevel.Error, "Processing canceled");
 
-                _viewModel.ResultForSourceURL = ex.ToString();
+                _viewModel.ImportErrorText = ex.ToString();
             }
             finally
             {
@@ -606,8 +606,8 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                _testEffectedModules++;
-                viewModel.ResultForSourceURL = ex.ToString();
+                _failedRows++;
+                viewModel.ImportErrorText = ex.ToString();
                 writer.WriteLine("-;-;-;" + string.Join(";", row.RowValues).Replace(Environment.NewLine, "") + ";Row " + row.RowNumber + ": " + ex.Message);
                 await LogCustom(LogEventLevel.Error, "Row Number " + row.RowNumber + ": " + ex, true);
                 if (viewModel.PauseOnException)
