@@ -124,7 +124,7 @@ namespace CrmCsvImporterLibrary
             }
             catch
             {
-                var logger = Serilog.Log.ForContext("ShowInUi", LogErrorsForUi);
+                var logger = Serilog.Log.ForContext(Helpers.ShowInUi, LogErrorsForUi);
                 string responseString = await response.Content.ReadAsStringAsync();
                 logger.Error(responseString);
                 throw;
@@ -204,7 +204,7 @@ namespace CrmCsvImporterLibrary
         {
             if (string.IsNullOrWhiteSpace(pinCode))
             {
-                Serilog.Log.ForContext("ShowInUi", LogErrorsForUi).Error("no pin code entered");
+                Serilog.Log.ForContext(Helpers.ShowInUi, LogErrorsForUi).Error("no pin code entered");
                 throw new Exception("no pin code entered");
             }
 
@@ -228,7 +228,7 @@ namespace CrmCsvImporterLibrary
             }
             catch
             {
-                var logger = Serilog.Log.ForContext("ShowInUi", LogErrorsForUi);
+                var logger = Serilog.Log.ForContext(Helpers.ShowInUi, LogErrorsForUi);
                 string responseString = await response.Content.ReadAsStringAsync();
                 logger.Error(responseString);
                 throw;
@@ -332,7 +332,7 @@ namespace CrmCsvImporterLibrary
             {
                 data = new[]
                 {
-                    new { type = secondModuleLower, id = secondModuleCrmId.ToString() }
+                    new { type = secondModuleLower, id = secondModuleCrmId }
                 }
             };
 
@@ -347,7 +347,7 @@ namespace CrmCsvImporterLibrary
             }
             catch
             {
-                var logger = Serilog.Log.ForContext("ShowInUi", LogErrorsForUi);
+                var logger = Serilog.Log.ForContext(Helpers.ShowInUi, LogErrorsForUi);
                 string responseString = await response.Content.ReadAsStringAsync();
                 logger.Error(responseString);
                 throw;
@@ -390,7 +390,7 @@ namespace CrmCsvImporterLibrary
             }
             catch
             {
-                var logger = Serilog.Log.ForContext("ShowInUi", LogErrorsForUi);
+                var logger = Serilog.Log.ForContext(Helpers.ShowInUi, LogErrorsForUi);
                 string responseString = await response.Content.ReadAsStringAsync();
                 logger.Error(responseString);
                 throw;
@@ -428,11 +428,6 @@ namespace CrmCsvImporterLibrary
             return crmObject;
         }
 
-        // This code did the job very well
-        // but now we want more features:
-        // (Seen here:)
-        // - Limit 
-        // - Include
         public async IAsyncEnumerable<CrmObjectV2> 
             QueryAsyncYield(
             string moduleLower, 
@@ -907,7 +902,7 @@ namespace CrmCsvImporterLibrary
             }
             catch
             {
-                var logger = Serilog.Log.ForContext("ShowInUi", LogErrorsForUi);
+                var logger = Serilog.Log.ForContext(Helpers.ShowInUi, LogErrorsForUi);
                 string responseString = await createResponse.Content.ReadAsStringAsync();
                 logger.Error(responseString);
                 throw;
@@ -969,7 +964,7 @@ namespace CrmCsvImporterLibrary
             {
                 data = new UpdateQueryData
                 {
-                    id = crmId.ToString(),
+                    id = crmId,
                     type = moduleLower,
                     attributes = valuesToUpdate
                 }
@@ -987,7 +982,7 @@ namespace CrmCsvImporterLibrary
             }
             catch
             {
-                var logger = Serilog.Log.ForContext("ShowInUi", LogErrorsForUi);
+                var logger = Serilog.Log.ForContext(Helpers.ShowInUi, LogErrorsForUi);
                 string responseString = await updateResponse.Content.ReadAsStringAsync();
                 logger.Error(responseString);
                 throw;

@@ -366,12 +366,12 @@ namespace CrmCsvImporterLibrary
 
         public static string? GetEmailFromContactCrmObject(CrmObject contactCrmObject)
         {
-            List<string> listOfFieldNamesToGetPhoneNumberFrom = new List<string>()
+            List<string> listOfFieldNamesToGetEmailFrom = new List<string>()
             {
                 "email",
                 "email_other"
             };
-            return GetFirstNotNullOrWhitespaceValueFromCrmObjectFields(contactCrmObject, listOfFieldNamesToGetPhoneNumberFrom);
+            return GetFirstNotNullOrWhitespaceValueFromCrmObjectFields(contactCrmObject, listOfFieldNamesToGetEmailFrom);
         }
 
         public static string? GetFirstNotNullOrWhitespaceValueFromCrmObjectFields(CrmObject crmObject, List<string> fields)
