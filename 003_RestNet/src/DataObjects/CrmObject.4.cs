@@ -1,5 +1,0 @@
-namespace RestNet.DataObjects;
-
-public partial class CrmObject
-{
-}
