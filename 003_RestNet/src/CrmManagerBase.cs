@@ -199,8 +199,7 @@ namespace RestNet
                 // save any other type
                 foreach (var entity in entitiesList)
                 {
-                    var tmpResult = SaveManager.SaveObject(this._baseUrl, entity, runFormulaLanguage, replaceNullStringsWithEmptyStrings, truncateStringsThatAreTooLong);
-                    result.Add(tmpResult);
+                    result.Add(SaveManager.SaveObject(this._baseUrl, entity, runFormulaLanguage, replaceNullStringsWithEmptyStrings, truncateStringsThatAreTooLong));
                 }
             }
 
@@ -244,8 +243,7 @@ namespace RestNet
             // handle direct C# objects with SaveObject
             if (typeof(T) != typeof(CrmObject))
             {
-                var result = SaveManager.SaveObject(this._baseUrl, entity, runFormulaLanguage, replaceNullStringsWithEmptyStrings, truncateStringsThatAreTooLong);
-                return result;
+                return SaveManager.SaveObject(this._baseUrl, entity, runFormulaLanguage, replaceNullStringsWithEmptyStrings, truncateStringsThatAreTooLong);
             }
             else 
             {

@@ -24,8 +24,8 @@ namespace RestNet.DataObjects
                 {
                     string result = null;
                     var value = i.Value;
-                    var tipo = value?.GetType();
-                    if (tipo == typeof(JObject))
+                    var valueType = value?.GetType();
+                    if (valueType == typeof(JObject))
                     {
                         // Object values are stored as compact JSON text. If parsing fails, result
                         // stays null and the general conversion below is used instead.
@@ -33,7 +33,7 @@ namespace RestNet.DataObjects
                     }
                     if (result == null)
                     {
-                        if (tipo == typeof(JArray))
+                        if (valueType == typeof(JArray))
                         {
                             result = (string)Helper.Utility.ConvertToString(i.Value, i.Value?.GetType(), null);
                         }

@@ -71,9 +71,9 @@ public static class UrlHelper
                 var newArray = new BsonArray();
                 foreach (var item in array)
                 {
-                    if (item is BsonDocument doc2)
+                    if (item is BsonDocument itemDocument)
                     {
-                        newArray.Add(TransformToUseEq(doc2));
+                        newArray.Add(TransformToUseEq(itemDocument));
                     }
                     else
                     {
@@ -145,8 +145,8 @@ public static class UrlHelper
             // into a BsonDocument, which converts implicitly back to a FilterDefinition.
             var renderedFilter = filter.Render(BsonSerializer.SerializerRegistry.GetSerializer<T>(), BsonSerializer.SerializerRegistry);
 
-            var newF = WrapWithAnd(TransformToUseEq(renderedFilter));
-            var json = newF.ToJson(new JsonWriterSettings() { Indent = true });
+            var rewrittenFilter = WrapWithAnd(TransformToUseEq(renderedFilter));
+            var json = rewrittenFilter.ToJson(new JsonWriterSettings() { Indent = true });
             var newFilter = BsonDocument.Parse(json);
             filter = newFilter;
         }
@@ -170,7 +170,7 @@ public static class UrlHelper
 
         if (itemInfo != null && itemInfo.Relations.Any())
         {
-            searchUrl.Append("?include=" + string.Join(",", itemInfo.Relations.Select(item => item.RelationMethod.ToString().ToLower()).ToList()));
+            searchUrl.Append("?include=" + string.Join(",", itemInfo.Relations.Select(item => item.RelationMethod.ToLower()).ToList()));
             IncludeDeeperRelationModules(itemInfo, searchUrl);
         }
         else if (search.CrmRelations != null && search.CrmRelations.Any())
@@ -218,9 +218,9 @@ public static class UrlHelper
     /// <summary>
     /// Depth-first walk adding a fields parameter per nested relation module, at any depth.
     /// </summary>
-    private static void IncludeDeeperRelationFields(StringBuilder searchUrl, CrmObjectInfo itemrelation)
+    private static void IncludeDeeperRelationFields(StringBuilder searchUrl, CrmObjectInfo itemRelation)
     {
-        foreach (var nestedRelation in itemrelation.Relations)
+        foreach (var nestedRelation in itemRelation.Relations)
         {
             searchUrl.Append($"&fields[{nestedRelation.ModuleLower}]=" +
                              string.Join(",", nestedRelation.Fields.Select(item => item.CrmName.ToLower()).ToList()));
@@ -241,7 +241,7 @@ public static class UrlHelper
                 if (nestedRelation.Relations.Count() != 0)
                 {
                     searchUrl.Append("," + string.Join(",",
-                                         nestedRelation.Relations.Select(item => $"{prefix}{nestedRelation.RelationMethod.ToLower()}." + item.RelationMethod.ToString().ToLower()).ToList()));
+                                         nestedRelation.Relations.Select(item => $"{prefix}{nestedRelation.RelationMethod.ToLower()}." + item.RelationMethod.ToLower()).ToList()));
                 }
 
                 IncludeDeeperRelationModules(nestedRelation, searchUrl, $"{prefix}{nestedRelation.RelationMethod.ToLower()}.");

@@ -209,9 +209,9 @@ namespace RestNet.Managers
                 // Returns a mutable copy, so changes made by the caller never reach the cached
                 // snapshot. The copy is case-insensitive on field keys.
                 tableColumns = new Dictionary<string, DatabaseColumnAttributes>(inner, StringComparer.OrdinalIgnoreCase);
-                return true; // RETURNED TRUE
+                return true;
             }
-            return false; // RETURNED FALSE
+            return false;
         }
         // endregion SCHEMA ----------------------------------------------------------------
 
@@ -286,7 +286,7 @@ namespace RestNet.Managers
                 // Reading the first error detail here throws when the error body could not be
                 // parsed or has no errors. That case surfaces as UnknownException, not
                 // CrmException.
-                var messy = crmErrors.Errors.FirstOrDefault().Detail;
+                _ = crmErrors.Errors.FirstOrDefault().Detail;
 
             }
             catch (Exception e)
@@ -375,13 +375,13 @@ namespace RestNet.Managers
 
                     result = postFormatGetUrlResponse.Content;
                 }
-                catch (JsonReaderException Je)
+                catch (JsonReaderException ex)
                 {
-                    throw new JsonException("Error parsing json response: " + Je.Message, Je);
+                    throw new JsonException("Error parsing json response: " + ex.Message, ex);
                 }
-                catch (Exception Ee)
+                catch (Exception ex)
                 {
-                    throw new UnknownException("An error occurred while attempting GET: " + Ee.Message, Ee);
+                    throw new UnknownException("An error occurred while attempting GET: " + ex.Message, ex);
                 }
                 // 4 - return GetRequest JSON
             }
@@ -786,7 +786,7 @@ namespace RestNet.Managers
                             break;
                     }
 
-                    var properties2 = new SchemaAttributeProperties() { Editable = true };
+                    var fieldProperties = new SchemaAttributeProperties() { Editable = true };
 
                     if (!attribute.Value.TryGetValue("readOnly", out var readOnlyObj))
                         continue;
@@ -794,15 +794,15 @@ namespace RestNet.Managers
                     switch (readOnlyObj)
                     {
                         case bool res:
-                            properties2.Readonly = res;
+                            fieldProperties.Readonly = res;
                             break;
                         case string resString:
-                            properties2.Readonly = resString.StringToBool();
+                            fieldProperties.Readonly = resString.StringToBool();
                             break;
                         // A readOnly value that is neither bool nor string is treated as
                         // read-only.
                         default:
-                            properties2.Readonly = true;
+                            fieldProperties.Readonly = true;
                             break;
                     }
 
@@ -811,13 +811,13 @@ namespace RestNet.Managers
 
                     switch (typeObj)
                     {
-                        case string res2:
-                            properties2.Type = res2;
+                        case string typeString:
+                            fieldProperties.Type = typeString;
                             break;
                         default:
                             // A type or label that is not a string becomes the literal text
                             // "null", not a null reference.
-                            properties2.Type = "null";
+                            fieldProperties.Type = "null";
                             break;
                     }
 
@@ -825,16 +825,16 @@ namespace RestNet.Managers
                         continue;
                     switch (labelObj)
                     {
-                        case string res3:
-                            properties2.Label = res3;
+                        case string labelString:
+                            fieldProperties.Label = labelString;
                             break;
                         default:
-                            properties2.Label = "null";
+                            fieldProperties.Label = "null";
                             break;
                     }
 
                     // TryAdd keeps the first entry for a duplicate key.
-                    editableFields.TryAdd(attribute.Key, properties2);
+                    editableFields.TryAdd(attribute.Key, fieldProperties);
                 }
             }
             catch (Exception e)
@@ -878,17 +878,17 @@ namespace RestNet.Managers
                     if (!attribute.Value.Any() || !attribute.Value.TryGetValue("editable", out var editJson))
                         continue;
 
-                    var properties2 = new SchemaAttributeProperties();
+                    var fieldProperties = new SchemaAttributeProperties();
                     switch (editJson)
                     {
                         case bool editBool:
-                            properties2.Editable = editBool;
+                            fieldProperties.Editable = editBool;
                             break;
                         case string editString:
-                            properties2.Editable = editString.StringToBool();
+                            fieldProperties.Editable = editString.StringToBool();
                             break;
                         default:
-                            properties2.Editable = false;
+                            fieldProperties.Editable = false;
                             break;
                     }
 
@@ -898,13 +898,13 @@ namespace RestNet.Managers
                     switch (readOnlyObj)
                     {
                         case bool res:
-                            properties2.Readonly = res;
+                            fieldProperties.Readonly = res;
                             break;
                         case string resString:
-                            properties2.Readonly = resString.StringToBool();
+                            fieldProperties.Readonly = resString.StringToBool();
                             break;
                         default:
-                            properties2.Readonly = true;
+                            fieldProperties.Readonly = true;
                             break;
                     }
 
@@ -913,11 +913,11 @@ namespace RestNet.Managers
 
                     switch (typeObj)
                     {
-                        case string resString2:
-                            properties2.Type = resString2;
+                        case string typeString:
+                            fieldProperties.Type = typeString;
                             break;
                         default:
-                            properties2.Type = "null";
+                            fieldProperties.Type = "null";
                             break;
                     }
                     if (!attribute.Value.TryGetValue("label", out var labelObj))
@@ -925,15 +925,15 @@ namespace RestNet.Managers
 
                     switch (labelObj)
                     {
-                        case string resString3:
-                            properties2.Label = resString3;
+                        case string labelString:
+                            fieldProperties.Label = labelString;
                             break;
                         default:
-                            properties2.Label = "null";
+                            fieldProperties.Label = "null";
                             break;
                     }
 
-                    editableFields.TryAdd(attribute.Key, properties2);
+                    editableFields.TryAdd(attribute.Key, fieldProperties);
                 }
             }
             catch (Exception e)
@@ -1245,7 +1245,6 @@ namespace RestNet.Managers
 
             if (response.IsSuccessful)
             {
-                var success = true; // maybe overkill?
                 var crmId = JObject.Parse(response.Content)["data"]["id"].ToObject<string>();
                 if (crmId == null)
                     throw new Exception("CrmId of post response was null.");
@@ -1287,10 +1286,9 @@ namespace RestNet.Managers
                 }
 
 
-                // success is always true here, so a successful save returns the numeric id. An id
-                // that is not an integer makes int.Parse throw.
-                if (success)  // overkill? not sure how to handle otherwise, I mean. "success" could be overkill, not the user-handling.
-                    return int.Parse(crmId);
+                // A successful save returns the numeric id. An id that is not an integer makes
+                // int.Parse throw.
+                return int.Parse(crmId);
             }
 
             // Reached only when the entity save response is not successful.

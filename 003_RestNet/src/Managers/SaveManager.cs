@@ -153,7 +153,7 @@ public class SaveManager
             var formulaLanguage = SanitizeFormulaLanguage(entity.Module, runFormulaLanguage);
             serialized = JsonHelper.JsonApiSerialize(crmObjectJson);
             
-            // This is how you will update à CrmObject - Checks if there is an CrmId, which you have to specify your self.
+            // This is how you will update a CrmObject - Checks if there is an CrmId, which you have to specify your self.
             if (entity.CrmId is not null && entity.CrmId.ToString() is not null && !string.IsNullOrEmpty(entity.CrmId.ToString()))
             {
                 var request = RestRequest(baseUrl, serialized, Method.Patch, entity.ModuleLower, formulaLanguage,
@@ -162,7 +162,7 @@ public class SaveManager
             }
             else
             {
-                var request = RestRequest(baseUrl, serialized, Method.Post, entity.ModuleLower.ToLower(), formulaLanguage);
+                var request = RestRequest(baseUrl, serialized, Method.Post, entity.ModuleLower, formulaLanguage);
                 // A new record has no id yet, so 0 is passed in its place.
                 returnList.AddRange(CrmObject.CreateDynamicData<T>(0, entity.Module, request));
             }

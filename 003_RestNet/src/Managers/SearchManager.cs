@@ -42,26 +42,26 @@ public class SearchManager
 
         while (true)
         {
-            int tempBuffer = search.Buffer;
+            int pageBuffer = search.Buffer;
             
             // The last page is cut down so the total never passes Limit: with Limit 250, Buffer
             // 100 and offset 200, only 50 are requested.
-            if (search.Limit != null && tempBuffer + offset > search.Limit)
+            if (search.Limit != null && pageBuffer + offset > search.Limit)
             {
-                tempBuffer = search.Limit.Value - offset;
+                pageBuffer = search.Limit.Value - offset;
             }
             
             // Under the caller's sort order pages are found by their number, so the page size
             // stays and the last page is cut after it is read.
             if (search.SortOrder == null)
-                search.Buffer = tempBuffer;
+                search.Buffer = pageBuffer;
             search.PageNumber = pageNumber;
             search.LastId = lastId;
             
             bool hasData = false;
             var data = new List<T>();
 
-            if (tempBuffer > 0)
+            if (pageBuffer > 0)
             {
                 StringBuilder request = UrlHelper.CreateSearchUrl(search, itemInfo, filter);
                 string result = RestManager.GetRequest(baseUrl, request.ToString());
@@ -70,7 +70,7 @@ public class SearchManager
                 data = typeof(T) == typeof(CrmObject) ? 
                     CrmObject.CreateDynamicData<T>(search.Id, search.Module, result, search.RootModule) : 
                     JsonHelper.JsonApiDeserialize<List<T>>(result);
-                data = data.Take(tempBuffer).ToList();
+                data = data.Take(pageBuffer).ToList();
                 if (data.Count > 0)
                 {
                     hasData = true;
@@ -81,10 +81,10 @@ public class SearchManager
                         // The highest id on the page is the cursor for the next page, but only
                         // under the default order; with the caller's own sort order, paging uses
                         // the page number alone.
-                        int lastIdTemp = jsonData.OrderByDescending(c => (int)c["id"]).Select(c => (int)c["id"]).First();
+                        int highestIdOnPage = jsonData.OrderByDescending(c => (int)c["id"]).Select(c => (int)c["id"]).First();
                         if (!useGivenSortOrder)
                         {
-                            lastId = lastIdTemp;
+                            lastId = highestIdOnPage;
                         }
                     }
                 }
@@ -128,29 +128,29 @@ public class SearchManager
         int initBuffer = search.Buffer;
         search.DefaultBuffer();
         
-        int tempBuffer;
+        int pageBuffer;
         bool hasData;
         List<T> data;
         do
         { 
-            tempBuffer = search.Buffer;
+            pageBuffer = search.Buffer;
             
-        if (search.Limit is not null && tempBuffer + offset > search.Limit)
+        if (search.Limit is not null && pageBuffer + offset > search.Limit)
             {
-                tempBuffer = search.Limit.Value - offset;
+                pageBuffer = search.Limit.Value - offset;
             }
             
             // Under the caller's sort order pages are found by their number, so the page size
             // stays and the last page is cut after it is read.
             if (search.SortOrder == null)
-                search.Buffer = tempBuffer;
+                search.Buffer = pageBuffer;
             search.PageNumber = pageNumber;
             search.LastId = lastId;
             
             hasData = false;
             data = new List<T>();
 
-            if (tempBuffer > 0)
+            if (pageBuffer > 0)
             {
                 StringBuilder request = UrlHelper.CreateSearchUrl(search, itemInfo, filter);
                 string result = RestManager.GetRequest(baseUrl, request.ToString());
@@ -160,7 +160,7 @@ public class SearchManager
                 data = typeof(T) == typeof (CrmObject) ? 
                     CrmObject.CreateDynamicData<T>(search.Id, search.Module, result, search.RootModule) : 
                     JsonHelper.JsonApiDeserialize<List<T>>(result);
-                data = data.Take(tempBuffer).ToList();
+                data = data.Take(pageBuffer).ToList();
                 
                 if (data.Count > 0)
                 {
