@@ -293,7 +293,7 @@ namespace RestNet
         /// Makes an API request on an arbitrary route.
         /// </summary>
         /// <param name="method">HTTP method</param>
-        /// <param name="resourceUrl">URI for target resource (e.g. VALUE1/api/v1/schema)</param>
+        /// <param name="resourceUrl">Route of the target resource under the API root (e.g. schema)</param>
         /// <param name="body">Request body.</param>
         /// <returns>RestResponse object.</returns>
         public RestResponse RestRequest(Method method, string resourceUrl, string body)
